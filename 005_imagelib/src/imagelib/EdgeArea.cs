@@ -58,6 +58,21 @@ namespace imagelib
         public const uint TopBoundary = 0x4;
         public const uint BottomBoundary = 0x8;
 
+        /// <summary>
+        /// The sides a boundary point lies on; a corner is the union of its two sides.
+        /// </summary>
+        public enum PointType : uint
+        {
+            LEFT = LeftBoundary,
+            RIGHT = RightBoundary,
+            UP = TopBoundary,
+            DOWN = BottomBoundary,
+            UL = UP | LEFT,
+            UR = UP | RIGHT,
+            DL = DOWN | LEFT,
+            DR = DOWN | RIGHT
+        }
+
         public Boundary _boundary1;
         public Boundary _boundary2;
     }

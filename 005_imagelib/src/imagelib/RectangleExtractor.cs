@@ -56,6 +56,7 @@ namespace imagelib
                 // pixels from the others.
                 int[] edgesPerEdgeArea2 = { 1, 1, 1, 1 };
                 ExtractRectangle(inImage, scale2, edgeAreas2, edgesPerEdgeArea2, 16, out result);
+                scale = scale2;
             }
             // end intermediate step
 
@@ -63,8 +64,8 @@ namespace imagelib
             int finalWidth3 = 0;
             int finalHeight3 = 0;
             int scale3 = 0;
-            // Final pass at up to 1024x1024; scale3 is the one that maps the nodes back to the
-            // input image, even when this pass is skipped.
+            // Final pass at up to 1024x1024; scale always holds the scale of the pass that
+            // produced result, which maps the nodes back to the input image.
             CalculateImageSize(inImage.Width, inImage.Height, 1024, 1024, ref scale3, ref finalWidth3, ref finalHeight3);
             // we only do the next iteration if we have currently found a rectangle and if the next scaling
             // is two or greater to the currect one
@@ -81,17 +82,18 @@ namespace imagelib
                 }
                 int[] edgesPerEdgeArea3 = { 1, 1, 1, 1 };
                 ExtractRectangle(inImage, scale3, edgeAreas3, edgesPerEdgeArea3, 16, out result);
+                scale = scale3;
             }
 
             // compensate for scaling of the original image
             if ((result != null) && result.IsValid)
             {
-                // Corners are multiplied back by scale3 and clamped to the last pixel so they
+                // Corners are multiplied back by that scale and clamped to the last pixel so they
                 // always index inside the input image.
                 for (int i = 0; i < result._nodes.Length; ++i)
                 {
-                    result._nodes[i]._x = Math.Min(result._nodes[i]._x * scale3, (double)(inImage.Width - 1));
-                    result._nodes[i]._y = Math.Min(result._nodes[i]._y * scale3, (double)(inImage.Height - 1));
+                    result._nodes[i]._x = Math.Min(result._nodes[i]._x * scale, (double)(inImage.Width - 1));
+                    result._nodes[i]._y = Math.Min(result._nodes[i]._y * scale, (double)(inImage.Height - 1));
                 }
             }
         }
