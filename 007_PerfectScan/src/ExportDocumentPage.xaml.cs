@@ -11,7 +11,7 @@ namespace PerfectScan
     using Microsoft.Phone.Shell;
     using imagelib;    
     using Microsoft.Phone;
-    using FPdfLib;
+    using fpdf;
     using System.Windows.Resources;
 
     public partial class ExportDocumentPage : PhoneApplicationPage

@@ -3,11 +3,14 @@ using System.Collections.Generic;
 
 namespace PerfectScan
 {
+    /// <summary>
+    /// The explicit values are fixed, so a stored or passed integer keeps mapping to the same format.
+    /// </summary>
     public enum PageFormatType
     {
-        Letter,
-        Legal,
-        A4
+        Letter = 0,
+        Legal = 1,
+        A4 = 2
     };
 
     public class PageFormat
@@ -59,8 +62,8 @@ namespace PerfectScan
 
     public enum PageOrientationType
     {
-        Portrait,
-        Landscape
+        Portrait = 0,
+        Landscape = 1
     }
 
     public class PageOrientation
