@@ -14,11 +14,17 @@ namespace dropboxlib
     /// </summary>
     public class DropBoxClient
     {
-        private static string _dbAccountUrl = "https://api.dropbox.com/0/account/info";
-        private static string _dbAuthUrl = "https://api.dropbox.com/0/token";
-        private static string _dbMetadataUrl = "https://api.dropbox.com/0/metadata/dropbox";
-        private static string _dbCreateDirUrl = "https://api.dropbox.com/0/fileops/create_folder";
-        private static string _dbUploadFileUrl = "https://api-content.dropbox.com/0/files/dropbox";
+        /// <summary>
+        /// The API and content servers' base addresses; another server can be set before a call.
+        /// </summary>
+        public static string ApiServer = "https://api.dropbox.com";
+        public static string ContentServer = "https://api-content.dropbox.com";
+
+        private static string _dbAccountUrl { get { return ApiServer + "/0/account/info"; } }
+        private static string _dbAuthUrl { get { return ApiServer + "/0/token"; } }
+        private static string _dbMetadataUrl { get { return ApiServer + "/0/metadata/dropbox"; } }
+        private static string _dbCreateDirUrl { get { return ApiServer + "/0/fileops/create_folder"; } }
+        private static string _dbUploadFileUrl { get { return ContentServer + "/0/files/dropbox"; } }
 
 
         // account callback delegate and completed event handler
@@ -74,7 +80,7 @@ namespace dropboxlib
 
             // define get data and method
             RestRequestDataGet restRequestDataGet = new RestRequestDataGet(_dbAuthUrl);
-            RestRequest.HttpMethod method = RestRequest.HttpMethod.HTTP_GET;
+            RestRequest.HttpMethod method = RestRequest.HttpMethod.Get;
 
 
             // add get parameters
@@ -96,7 +102,7 @@ namespace dropboxlib
 
 
             RestRequestDataGet restRequestDataGet = new RestRequestDataGet(_dbAccountUrl);
-            RestRequest.HttpMethod method = RestRequest.HttpMethod.HTTP_GET; ;
+            RestRequest.HttpMethod method = RestRequest.HttpMethod.Get; ;
 
 
             // append authentication to get request
@@ -119,7 +125,7 @@ namespace dropboxlib
             // The escaped path is appended straight onto the metadata URL, so dirPath should start
             // with "/" to form a separate path segment.
             RestRequestDataGet restRequestDataGet = new RestRequestDataGet(url);
-            RestRequest.HttpMethod method = RestRequest.HttpMethod.HTTP_GET;
+            RestRequest.HttpMethod method = RestRequest.HttpMethod.Get;
 
 
             // append authentication to get request
@@ -147,7 +153,7 @@ namespace dropboxlib
             // Parameters must be added before signing, because the OAuth signature covers them.
             restRequestDataGet.AddGetParameter("path", dirPath);
 
-            RestRequest.HttpMethod method = RestRequest.HttpMethod.HTTP_GET;
+            RestRequest.HttpMethod method = RestRequest.HttpMethod.Get;
 
 
             // append authentication to get request
@@ -167,7 +173,7 @@ namespace dropboxlib
             // build upload url
             string url = _dbUploadFileUrl + OAuth.UrlEncodeNoPerc(Uri.EscapeDataString(destDirectory));
 
-            RestRequest.HttpMethod method = RestRequest.HttpMethod.HTTP_POST;
+            RestRequest.HttpMethod method = RestRequest.HttpMethod.Post;
 
 
             // assemble post with file

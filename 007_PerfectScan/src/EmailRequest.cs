@@ -229,7 +229,7 @@ namespace PerfectScan
         #region Email server request URL
 
         private void EmailServerCheckRequest() {
-			RestRequest.HttpMethod httpMethod = RestRequest.HttpMethod.POST;
+			RestRequest.HttpMethod httpMethod = RestRequest.HttpMethod.Post;
 			RestRequestDataPostMPF postData = new RestRequestDataPostMPF(
 					EvvarenServerProperties.EmailServerCheckUrl
 			);
@@ -299,7 +299,7 @@ namespace PerfectScan
 			// Remembers where this batch starts so a retry can send the same pages again.
 			_firstPageInRequest = _currentPage;
 
-			RestRequest.HttpMethod httpMethod = RestRequest.HttpMethod.POST;
+			RestRequest.HttpMethod httpMethod = RestRequest.HttpMethod.Post;
 			RestRequestDataPostMPF postData = new RestRequestDataPostMPF(
 					EvvarenServerProperties.EmailRequestUrl
 			);

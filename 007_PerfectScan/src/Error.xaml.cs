@@ -42,7 +42,7 @@ namespace PerfectScan
                 restRequest.AddPostParameter("raportText", data);
                 restRequest.AddPostParameter("password3391", password);
                 RestRequest request = new RestRequest();
-                request.SendAsyncRequest(restRequest, RestRequest.HttpMethod.POST, RequestCompletedEventHandler);
+                request.SendAsyncRequest(restRequest, RestRequest.HttpMethod.Post, RequestCompletedEventHandler);
             }
             catch { }
         }
