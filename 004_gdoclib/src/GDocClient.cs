@@ -10,9 +10,16 @@ namespace gdoclib
 {
     public class GDocClient
     {
-        private static string _gdAuthUrl = "https://www.google.com/accounts/ClientLogin";
-        private static string _gdUrl = "https://docs.google.com/feeds/default/private/full/";
-        private static string _gdAccountUrl = "https://docs.google.com/feeds/metadata/default";
+        /// <summary>
+        /// The sign-in and documents servers' base addresses; another server can be set before a
+        /// call.
+        /// </summary>
+        public static string AccountsServer = "https://www.google.com";
+        public static string DocsServer = "https://docs.google.com";
+
+        private static string _gdAuthUrl { get { return AccountsServer + "/accounts/ClientLogin"; } }
+        private static string _gdUrl { get { return DocsServer + "/feeds/default/private/full/"; } }
+        private static string _gdAccountUrl { get { return DocsServer + "/feeds/metadata/default"; } }
         private static int _preferredChunkSize = 524288; //512KB
 
         public delegate void AuthCompletedEventHandler(string authToken, HttpStatusCode status);

@@ -1,5 +1,6 @@
 // Starts a replacement server as a program, on 127.0.0.1, until Enter is pressed:
 //   dropbox PORT CONSUMER_KEY CONSUMER_SECRET EMAIL:PASSWORD:DISPLAY_NAME ...
+//   gdocs PORT EMAIL:PASSWORD ...
 using System;
 
 namespace Replacements
@@ -20,9 +21,19 @@ namespace Replacements
                 }
                 server = dropbox;
             }
+            else if (args.Length >= 3 && args[0] == "gdocs")
+            {
+                GDocServer gdocs = new GDocServer();
+                for (int i = 2; i < args.Length; i++)
+                {
+                    string[] account = args[i].Split(new[] { ':' }, 2);
+                    gdocs.AddAccount(account[0], account[1]);
+                }
+                server = gdocs;
+            }
             else
             {
-                Console.Error.WriteLine("usage: dropbox PORT CONSUMER_KEY CONSUMER_SECRET EMAIL:PASSWORD:NAME");
+                Console.Error.WriteLine("usage: dropbox PORT CONSUMER_KEY CONSUMER_SECRET EMAIL:PASSWORD:NAME ... | gdocs PORT EMAIL:PASSWORD ...");
                 return 2;
             }
             server.Start(int.TryParse(args[1], out first) ? first : 0);
