@@ -395,7 +395,7 @@ namespace PerfectScan
 
         private void OnFlippedTo(ContentFlipper.FLIP_DIRECTION direction)
         {
-            if (direction == ContentFlipper.FLIP_DIRECTION.LEFT_TO_RIGHT)
+            if (direction == ContentFlipper.FLIP_DIRECTION.FORWARD)
             {
                 currentPageIndex++;
                 // Before adding, the slide two ahead is preloaded only when it exists. Near the

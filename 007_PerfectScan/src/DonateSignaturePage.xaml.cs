@@ -59,6 +59,7 @@ namespace PerfectScan
             {
                 _signatureManager = null;
                 NavigationService.GoBack();
+                return;
             }
 
             if (_signatureManager == null)

@@ -391,16 +391,15 @@ namespace PerfectScan
 
 		private void EmailSendCompleted(string response, WebHeaderCollection headers, HttpStatusCode status) {
 			if ((status != HttpStatusCode.OK) || (!response.Contains("success"))) {
-				// With HTTP OK the response is only checked for the word success; when the body
-				// lacks it, both errors can be reported for one request.
+				// With HTTP OK the response is only checked for the word success; one failed
+				// request reports one error.
 				if(_retryNumber > _maxRetries) {
 					if (status != HttpStatusCode.OK)	// conectivity problem
 					{
 						if (_emailRequestCompleted != null)
 							_emailRequestCompleted(EmailRequestStatusEnum.ConectivityError);
 					}
-
-					if(!response.Contains("success")) {
+					else if(!response.Contains("success")) {
 						if (_emailRequestCompleted != null)
 							_emailRequestCompleted(EmailRequestStatusEnum.ServerError);
 					}

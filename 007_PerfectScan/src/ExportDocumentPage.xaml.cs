@@ -587,7 +587,7 @@ namespace PerfectScan
         /// </summary>
         private void NewDropboxFolderRequested()
         {
-            DialogUtils dialog = new NewFolderNameDialog(this, LayoutRoot, new DialogUtils.OnDialogCompletedCallbackType(OnDropboxNewFolderNamePicked));
+            NewFolderNameDialog dialog = new NewFolderNameDialog(this, LayoutRoot, new DialogUtils.OnDialogCompletedCallbackType(OnDropboxNewFolderNamePicked));
         }
 
         private void OnDropboxNewFolderNamePicked(DialogUtils dialogUtility)
@@ -731,7 +731,7 @@ namespace PerfectScan
 
         private void NewGDocFolderRequested()
         {
-            DialogUtils dialog = new NewFolderNameDialog(this, LayoutRoot, new DialogUtils.OnDialogCompletedCallbackType(OnGDocNewFolderNamePicked));
+            NewFolderNameDialog dialog = new NewFolderNameDialog(this, LayoutRoot, new DialogUtils.OnDialogCompletedCallbackType(OnGDocNewFolderNamePicked));
         }
 
         private void OnGDocNewFolderNamePicked(DialogUtils dialogUtility)
@@ -890,7 +890,7 @@ namespace PerfectScan
 
         private void NewSkyDriveFolderRequested()
         {
-            DialogUtils dialog = new NewFolderNameDialog(this, LayoutRoot, new DialogUtils.OnDialogCompletedCallbackType(OnSkydriveNewFolderNamePicked));
+            NewFolderNameDialog dialog = new NewFolderNameDialog(this, LayoutRoot, new DialogUtils.OnDialogCompletedCallbackType(OnSkydriveNewFolderNamePicked));
         }
 
         private void OnSkydriveNewFolderNamePicked(DialogUtils dialogUtility)
@@ -963,7 +963,7 @@ namespace PerfectScan
         /// DropBox and GDoc take implicit values 2 and 3. Reordering either the enum or the pivot
         /// items breaks the mapping and stored settings.
         /// </summary>
-        private enum ExportMethodEnum
+        public enum ExportMethodEnum
         {
             Email = 0,
             SkyDrive = 1,

@@ -34,7 +34,7 @@ namespace PerfectScan
         /// The order of these modes matches the toolbar button indexes 0, 1 and 2 used by
         /// RefreshToolBar.
         /// </summary>
-        private enum EnhanceMode { GS_DOC, COLOR_DOC, NONE};
+        public enum EnhanceMode { GS_DOC, COLOR_DOC, NONE};
 
         public ImageAutoEnhancer(Canvas parentCan,
                                  WriteableBitmap bit,

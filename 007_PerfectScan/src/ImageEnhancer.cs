@@ -437,23 +437,22 @@ namespace PerfectScan
                 histogramB[blue]++;
             }
 
-            // All three channels are stretched with the red channel's range; the green and blue
-            // results are not used.
+            // Each channel is stretched with its own range.
             byte low = (byte)FindFirstNonZeroValue(histogramR);
             byte high = (byte)FindLastNonZeroValue(histogramR);
 
-            FindFirstNonZeroValue(histogramG);
-            FindLastNonZeroValue(histogramG);
+            byte lowG = (byte)FindFirstNonZeroValue(histogramG);
+            byte highG = (byte)FindLastNonZeroValue(histogramG);
 
-            FindFirstNonZeroValue(histogramB);
-            FindLastNonZeroValue(histogramB);
+            byte lowB = (byte)FindFirstNonZeroValue(histogramB);
+            byte highB = (byte)FindLastNonZeroValue(histogramB);
 
             int[] rMapping = null;
             BuildColorContrastEnhancementMapping(low, high, 16, out rMapping);
             int[] gMapping;
-            BuildColorContrastEnhancementMapping(low, high, 8, out gMapping);
+            BuildColorContrastEnhancementMapping(lowG, highG, 8, out gMapping);
             int[] bMapping;
-            BuildColorContrastEnhancementMapping(low, high, 0, out bMapping);
+            BuildColorContrastEnhancementMapping(lowB, highB, 0, out bMapping);
 
             for (int pixelIndex = 0; pixelIndex < pixelCount; pixelIndex++)
             {

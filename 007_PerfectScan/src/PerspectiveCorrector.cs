@@ -10,8 +10,6 @@ using System.Windows.Media.Imaging;
 
 using profiler;
 using System.Windows.Resources;
-using imagelib;
-using gdoclib;
 
 namespace PerfectScan
 {
@@ -1009,7 +1007,7 @@ namespace PerfectScan
                 Tracer.RecordStart("persp_correction");
                 // Here the output size comes from the extraction result, so it can differ from the
                 // source size.
-                imagelib.Image<int>.ExtractRectangle(image, rect, ref result);
+                imagelib.Image<int>.ExtractRectangle(image, rect, out result);
                 resBitmap = new WriteableBitmap(result.Width, result.Height);
                 Array.Copy(result.Data, resBitmap.Pixels, result.Data.Length);
                 Tracer.RecordEnd("persp_correction");
