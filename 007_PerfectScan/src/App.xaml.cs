@@ -114,7 +114,7 @@ namespace PerfectScan
                 "\r\nData: " + e.ExceptionObject.Data +
                 "\r\nStack:\r\n" + e.ExceptionObject.StackTrace;
 
-                (this.RootVisual as PhoneApplicationFrame).Source = new Uri("/Error.xaml", UriKind.Relative);
+                RootFrame.Source = new Uri("/Error.xaml", UriKind.Relative);
             }
 
             // Dropped in every case so a possibly inconsistent document is not saved at
