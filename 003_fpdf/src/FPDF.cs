@@ -15,7 +15,6 @@ namespace fpdf
         private class PdfImage
         {
             public int index;
-            public int objectNumber;
             public php_integration.GetImageSizeResult info;
             public byte[] data;
         }
@@ -122,18 +121,14 @@ namespace fpdf
             // Objects 1 and 2 are the page tree and the resources, written after the pages.
             _offsets.Add(0);
             _offsets.Add(0);
-            int firstPage = 3;
-            int firstImage = firstPage + 2 * _pages.Count;
-            foreach (PdfImage image in _images.Values)
-                image.objectNumber = firstImage + image.index - 1;
 
             StringBuilder kids = new StringBuilder();
-            for (int i = 0; i < _pages.Count; ++i)
+            foreach (PdfPage page in _pages)
             {
-                PdfPage page = _pages[i];
-                kids.Append((firstPage + 2 * i) + " 0 R ");
-                NewObject();
-                Write("<</Type /Page /Parent 1 0 R /MediaBox [0 0 " + Num(page.widthPt) + " " + Num(page.heightPt) + "] /Resources 2 0 R /Contents " + (firstPage + 2 * i + 1) + " 0 R>>\nendobj\n");
+                // Each page object is followed by its content stream's.
+                int pageObject = NewObject();
+                kids.Append(pageObject + " 0 R ");
+                Write("<</Type /Page /Parent 1 0 R /MediaBox [0 0 " + Num(page.widthPt) + " " + Num(page.heightPt) + "] /Resources 2 0 R /Contents " + (pageObject + 1) + " 0 R>>\nendobj\n");
                 byte[] content = Encoding.UTF8.GetBytes(page.content.ToString());
                 NewObject();
                 Write("<</Length " + content.Length + ">>\nstream\n");
@@ -146,9 +141,8 @@ namespace fpdf
             images.Sort(delegate(PdfImage a, PdfImage b) { return a.index.CompareTo(b.index); });
             foreach (PdfImage image in images)
             {
-                xObjects.Append("/I" + image.index + " " + image.objectNumber + " 0 R ");
                 string colorSpace = image.info.components == 1 ? "DeviceGray" : (image.info.components == 4 ? "DeviceCMYK" : "DeviceRGB");
-                NewObject();
+                xObjects.Append("/I" + image.index + " " + NewObject() + " 0 R ");
                 Write("<</Type /XObject /Subtype /Image /Width " + image.info.width + " /Height " + image.info.height
                     + " /ColorSpace /" + colorSpace + (image.info.components == 4 ? " /Decode [1 0 1 0 1 0 1 0]" : "")
                     + " /BitsPerComponent " + image.info.bits + " /Filter /DCTDecode /Length " + image.data.Length + ">>\nstream\n");

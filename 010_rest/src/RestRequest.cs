@@ -29,7 +29,7 @@ namespace Rest
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(data.GetUrl());
-                request.Method = method == HttpMethod.Get ? "GET" : (method == HttpMethod.Post ? "POST" : "PUT");
+                request.Method = MethodName(method);
                 foreach (var header in data.Headers)
                     request.Headers[header.Key] = header.Value;
 
@@ -59,6 +59,14 @@ namespace Rest
             {
                 Complete(context, requestCompletedHandler, e.Response as HttpWebResponse);
             }
+        }
+
+        /// <summary>
+        /// The HTTP name of a method: "GET", "POST" or "PUT".
+        /// </summary>
+        public static string MethodName(HttpMethod method)
+        {
+            return method == HttpMethod.Get ? "GET" : (method == HttpMethod.Post ? "POST" : "PUT");
         }
 
         private static void ResponseReceived(HttpWebRequest request, IAsyncResult result, SynchronizationContext context, RequestCompletedEventHandler requestCompletedHandler)
