@@ -17,12 +17,13 @@ namespace debuglib {
 
 Call stack:
 " + ex.StackTrace;
+            System.Diagnostics.Debug.WriteLine(errorJ);
         }
         /// <summary>
         /// Logs an error message unless the debug constant is turned off, in which case it results in a no-op.
         /// </summary>
         public static void LogError(string errorMessage) {
-
+            System.Diagnostics.Debug.WriteLine(errorMessage);
         }
     }
 }

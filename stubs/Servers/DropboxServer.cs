@@ -1,8 +1,9 @@
 // Replacement for the Dropbox API v0 service, serving the endpoints dropboxlib's DropBoxClient
-// calls: token, account/info, metadata, fileops/create_folder and files (upload). Accounts are
-// given when it starts; tokens, folders and uploaded files are kept in memory. Every request but
-// token must carry a valid OAuth 1.0 HMAC-SHA1 signature made with the consumer secret it was
-// started with and the user's token secret.
+// calls: token, account/info, metadata, fileops/create_folder and files (upload, which creates
+// the missing folders on its path). Accounts are given when it starts; tokens, folders and
+// uploaded files are kept in memory. Every request but token must carry a valid OAuth 1.0
+// HMAC-SHA1 signature made with the consumer secret it was started with and the user's token
+// secret.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -170,14 +171,22 @@ namespace Replacements
 
         private void Upload(Account account, string folder, string fileName, HttpListenerRequest request, HttpListenerResponse response)
         {
-            byte[] parent;
             byte[] file = FilePart(request);
-            if (!account.Entries.TryGetValue(folder.ToLowerInvariant(), out parent) || parent != null)
-                Reply(response, 404, "application/json", "{\"error\": \"Folder not found\"}");
+            // Like the service, an upload creates its folder and the folder's missing parents.
+            string existing = folder;
+            while (!account.Entries.ContainsKey(existing.ToLowerInvariant()))
+                existing = Parent(existing);
+            if (account.Entries[existing.ToLowerInvariant()] != null)
+                Reply(response, 403, "application/json", "{\"error\": \"A file exists on that path.\"}");
             else if (string.IsNullOrEmpty(fileName) || file == null)
                 Reply(response, 400, "application/json", "{\"error\": \"No file\"}");
             else
             {
+                for (string missing = folder; missing != existing; missing = Parent(missing))
+                {
+                    account.Entries[missing.ToLowerInvariant()] = null;
+                    account.Names[missing.ToLowerInvariant()] = missing;
+                }
                 string path = (folder == "/" ? "" : folder) + "/" + fileName;
                 account.Entries[path.ToLowerInvariant()] = file;
                 account.Names[path.ToLowerInvariant()] = path;

@@ -93,6 +93,19 @@ namespace PerfectScan.Tests
         }
 
         [Fact]
+        public void UploadingIntoAMissingFolderCreatesIt()
+        {
+            var client = SignIn();
+            Async.Wait<HttpStatusCode>(done => client.CreateDirectory("", "Scans", s => done(s)));
+            byte[] page = File.ReadAllBytes(TestData.PathOf("colour.jpg"));
+
+            Assert.Equal(HttpStatusCode.OK, Async.Wait<HttpStatusCode>(done => client.UploadFile("Scan1.jpg", new MemoryStream(page), "/Scans/Scan", s => done(s))));
+
+            Assert.Contains("/Scans/Scan", List(client, "/Scans").Item1);
+            Assert.Equal(new[] { "/Scans/Scan/Scan1.jpg" }, List(client, "/Scans/Scan").Item2);
+        }
+
+        [Fact]
         public void ARequestSignedWithAnotherSecretIsRefused()
         {
             var auth = Authenticate("right");
