@@ -29,27 +29,20 @@ namespace dropboxlib
 
         // account callback delegate and completed event handler
         public delegate void AccountCompletedEventHandler(string name, HttpStatusCode status);
-        /// <summary>
-        /// The completion handlers are static, so each new call replaces the stored one. A
-        /// completion always reports to the handler registered last for that kind of request.
-        /// </summary>
-        private static AccountCompletedEventHandler _accountCompletedEventHandler;
+        // Each request hands its own completion handler on to its completion method, so requests
+        // that overlap each report to their own caller.
 
         // auth callback delegate and completed event handler
         public delegate void AuthCompletedEventHandler(string token, string secret, HttpStatusCode status);
-        private static AuthCompletedEventHandler _authCompletedEventHandler;
 
         // get dir contents callback delegate and completed event handler
         public delegate void GetDirContentsEventHandler(string dir, List<string> subDirs, List<string> files, HttpStatusCode status);
-        private static GetDirContentsEventHandler _getDirContentsEventHandler;
 
         // create directory callback delegate and completed event handler
         public delegate void CreateDirectoryEventHandler(HttpStatusCode status);
-        private static CreateDirectoryEventHandler _createDirectoryEventHandler;
 
         // upload file callback delegate and completed event handler
         public delegate void UploadFileEventHandler(HttpStatusCode status);
-        private static UploadFileEventHandler _uploadFileEventHandler;
 
         private RestRequest _restRequest;
         private DropBoxAuthContext _consumerContext;
@@ -76,8 +69,6 @@ namespace dropboxlib
         /// </summary>
         public static void AuthenticateUser(string email, string password, DropBoxAuthContext consumerContext, AuthCompletedEventHandler authCompletedHandler)
         {
-            _authCompletedEventHandler = authCompletedHandler;
-
             // define get data and method
             RestRequestDataGet restRequestDataGet = new RestRequestDataGet(_dbAuthUrl);
             RestRequest.HttpMethod method = RestRequest.HttpMethod.Get;
@@ -91,15 +82,12 @@ namespace dropboxlib
             // send request
             RestRequest restRequest = new RestRequest();
             // A fresh RestRequest is used here because no client instance exists for this call.
-            restRequest.SendAsyncRequest(restRequestDataGet, method, DbUserAuthCompleted);
+            restRequest.SendAsyncRequest(restRequestDataGet, method, delegate(string response, WebHeaderCollection headers, HttpStatusCode status) { DbUserAuthCompleted(response, headers, status, authCompletedHandler); });
         }
 
 
         public void GetAccountInfo(AccountCompletedEventHandler accountCompletedEventHandler)
         {
-            // Store the handler before sending, since the completion callback reads it.
-            _accountCompletedEventHandler = accountCompletedEventHandler;
-
 
             RestRequestDataGet restRequestDataGet = new RestRequestDataGet(_dbAccountUrl);
             RestRequest.HttpMethod method = RestRequest.HttpMethod.Get; ;
@@ -110,14 +98,12 @@ namespace dropboxlib
             OAuth.SignRestRequest(restRequestDataGet, method, _consumerContext.Token, _consumerContext.Secret, _userContext.Token, _userContext.Secret, OAuth.SignatureTypes.HMACSHA1);
 
 
-            _restRequest.SendAsyncRequest(restRequestDataGet, method, DbAccountInfoCompleted);
+            _restRequest.SendAsyncRequest(restRequestDataGet, method, delegate(string response, WebHeaderCollection headers, HttpStatusCode status) { DbAccountInfoCompleted(response, headers, status, accountCompletedEventHandler); });
         }
 
 
         public void GetDirContents(string dirPath, GetDirContentsEventHandler getDirContentsEventHandler)
         {
-            _getDirContentsEventHandler = getDirContentsEventHandler;
-
 
             // build metadata url for dir
             string url = _dbMetadataUrl + OAuth.UrlEncodeNoPerc(Uri.EscapeDataString(dirPath));
@@ -133,14 +119,12 @@ namespace dropboxlib
             OAuth.SignRestRequest(restRequestDataGet, method, _consumerContext.Token, _consumerContext.Secret, _userContext.Token, _userContext.Secret, OAuth.SignatureTypes.HMACSHA1);
 
 
-            _restRequest.SendAsyncRequest(restRequestDataGet, method, DbGetDirContentsCompleted);
+            _restRequest.SendAsyncRequest(restRequestDataGet, method, delegate(string response, WebHeaderCollection headers, HttpStatusCode status) { DbGetDirContentsCompleted(response, headers, status, getDirContentsEventHandler); });
         }
 
 
         public void CreateDirectory(string parentDirPath, string dirName, CreateDirectoryEventHandler createDirectoryEventHandler)
         {
-            _createDirectoryEventHandler = createDirectoryEventHandler;
-
 
             // request data
             RestRequestDataGet restRequestDataGet = new RestRequestDataGet(_dbCreateDirUrl);
@@ -161,14 +145,12 @@ namespace dropboxlib
             OAuth.SignRestRequest(restRequestDataGet, method, _consumerContext.Token, _consumerContext.Secret, _userContext.Token, _userContext.Secret, OAuth.SignatureTypes.HMACSHA1);
 
 
-            _restRequest.SendAsyncRequest(restRequestDataGet, method, DbCreateFolderCompleted);
+            _restRequest.SendAsyncRequest(restRequestDataGet, method, delegate(string response, WebHeaderCollection headers, HttpStatusCode status) { DbCreateFolderCompleted(response, headers, status, createDirectoryEventHandler); });
         }
 
 
         public void UploadFile(string fileName, Stream fileStream, string destDirectory, UploadFileEventHandler uploadFileEventHandler)
         {
-            _uploadFileEventHandler = uploadFileEventHandler;
-
 
             // build upload url
             string url = _dbUploadFileUrl + OAuth.UrlEncodeNoPerc(Uri.EscapeDataString(destDirectory));
@@ -186,9 +168,11 @@ namespace dropboxlib
             // add file
             // read file stream
             byte[] readBuffer = new byte[fileStream.Length];
-            // The whole stream is loaded into memory in a single read, sized by Length, so the
-            // stream must support Length and be positioned at its start.
-            fileStream.Read(readBuffer, 0, readBuffer.Length);
+            // The whole stream is loaded into memory, sized by Length, so the stream must support
+            // Length and be positioned at its start. A read may return fewer bytes than asked for.
+            int readCount = 0, chunk;
+            while (readCount < readBuffer.Length && (chunk = fileStream.Read(readBuffer, readCount, readBuffer.Length - readCount)) > 0)
+                readCount += chunk;
             restRequestDataPost.AddFile("file", fileName, "application/octet-stream", readBuffer);
 
 
@@ -199,11 +183,11 @@ namespace dropboxlib
 
             // Signing happens after the file is attached. The request is sent only after it has
             // been fully assembled and signed.
-            _restRequest.SendAsyncRequest(restRequestDataPost, method, DbOUploadFileCompleted);
+            _restRequest.SendAsyncRequest(restRequestDataPost, method, delegate(string response, WebHeaderCollection headers, HttpStatusCode status) { DbOUploadFileCompleted(response, headers, status, uploadFileEventHandler); });
         }
 
 
-        private void DbAccountInfoCompleted(string response, WebHeaderCollection headers, HttpStatusCode status)
+        private void DbAccountInfoCompleted(string response, WebHeaderCollection headers, HttpStatusCode status, AccountCompletedEventHandler accountCompletedEventHandler)
         {
             // Stays empty on any non-OK status. The callback still fires with the server's status
             // so the caller can tell failure apart.
@@ -225,11 +209,11 @@ namespace dropboxlib
 
 
             // call callback delegate with values to main app
-            _accountCompletedEventHandler(displayName, status);
+            accountCompletedEventHandler(displayName, status);
         }
 
 
-        private static void DbUserAuthCompleted(string response, WebHeaderCollection headers, HttpStatusCode status)
+        private static void DbUserAuthCompleted(string response, WebHeaderCollection headers, HttpStatusCode status, AuthCompletedEventHandler authCompletedHandler)
         {
             // Both values stay empty unless the status is OK, so callers should check the status
             // before storing them.
@@ -252,11 +236,11 @@ namespace dropboxlib
 
 
             // call callback delegate with values to main app
-            _authCompletedEventHandler(token, secret, status);
+            authCompletedHandler(token, secret, status);
         }
 
 
-        private void DbGetDirContentsCompleted(string response, WebHeaderCollection headers, HttpStatusCode status)
+        private void DbGetDirContentsCompleted(string response, WebHeaderCollection headers, HttpStatusCode status, GetDirContentsEventHandler getDirContentsEventHandler)
         {
             // On a non-OK status, the callback receives an empty dir name and empty, non-null
             // lists.
@@ -294,20 +278,20 @@ namespace dropboxlib
             }
 
             // call callback delegate with values to main app
-            _getDirContentsEventHandler(dir, subDirs, files, status);
+            getDirContentsEventHandler(dir, subDirs, files, status);
         }
 
 
-        private void DbCreateFolderCompleted(string response, WebHeaderCollection headers, HttpStatusCode status)
+        private void DbCreateFolderCompleted(string response, WebHeaderCollection headers, HttpStatusCode status, CreateDirectoryEventHandler createDirectoryEventHandler)
         {
             // The response body is ignored, so the caller learns only the HTTP status.
-            _createDirectoryEventHandler(status);
+            createDirectoryEventHandler(status);
         }
 
-        private void DbOUploadFileCompleted(string response, WebHeaderCollection headers, HttpStatusCode status)
+        private void DbOUploadFileCompleted(string response, WebHeaderCollection headers, HttpStatusCode status, UploadFileEventHandler uploadFileEventHandler)
         {
             // The response body is ignored, so success or failure is judged solely by the status.
-            _uploadFileEventHandler(status);
+            uploadFileEventHandler(status);
         }
     }
 }

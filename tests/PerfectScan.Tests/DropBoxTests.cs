@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Threading.Tasks;
 using dropboxlib;
 using Replacements;
 using Xunit;
@@ -103,6 +104,23 @@ namespace PerfectScan.Tests
 
             Assert.Contains("/Scans/Scan", List(client, "/Scans").Item1);
             Assert.Equal(new[] { "/Scans/Scan/Scan1.jpg" }, List(client, "/Scans/Scan").Item2);
+        }
+
+        [Fact]
+        public void OverlappingListingsEachReachTheirOwnCaller()
+        {
+            var client = SignIn();
+            Async.Wait<HttpStatusCode>(done => client.CreateDirectory("", "Scans", s => done(s)));
+            Async.Wait<HttpStatusCode>(done => client.CreateDirectory("/Scans", "May 2011", s => done(s)));
+            var root = new TaskCompletionSource<List<string>>();
+            var scans = new TaskCompletionSource<List<string>>();
+
+            client.GetDirContents("/", (dir, subDirs, files, status) => root.TrySetResult(subDirs));
+            client.GetDirContents("/Scans", (dir, subDirs, files, status) => scans.TrySetResult(subDirs));
+
+            Assert.True(Task.WaitAll(new Task[] { root.Task, scans.Task }, TimeSpan.FromSeconds(10)), "a caller got no result");
+            Assert.Equal(new[] { "/Scans" }, root.Task.Result);
+            Assert.Equal(new[] { "/Scans/May 2011" }, scans.Task.Result);
         }
 
         [Fact]
