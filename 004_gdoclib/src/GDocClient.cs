@@ -29,14 +29,11 @@ namespace gdoclib
         public delegate void UploadFileEventHandler(HttpStatusCode status);
 
         /// <summary>
-        /// The handlers are static, so starting the same kind of operation again, even on another
-        /// instance, replaces the callback of any call still pending.
+        /// Each request hands its own completion handler on to its completion method, so requests
+        /// that overlap each report to their own caller. The upload's handler belongs to the
+        /// instance, like the rest of the upload's state.
         /// </summary>
-        private static AccountCompletedEventHandler _accountCompletedEventHandler;
-        private static AuthCompletedEventHandler _authCompletedEventHandler;
-        private static GetDirContentsEventHandler _getDirContentsEventHandler;
-        private static CreateDirectoryEventHandler _createDirectoryEventHandler;
-        private static UploadFileEventHandler _uploadFileEventHandler;
+        private UploadFileEventHandler _uploadFileEventHandler;
 
         private string _authToken;
         private byte[] _uploadBytes;
@@ -54,8 +51,6 @@ namespace gdoclib
         /// </summary>
         public static void Authenticate(string email, string password, AuthCompletedEventHandler authCompletedHandler)
         {
-            _authCompletedEventHandler = authCompletedHandler;
-
             var method = RestRequest.HttpMethod.Post;
             var data = new RestRequestDataPostUrl(_gdAuthUrl);
             data.AddPostParameter("accountType", "HOSTED_OR_GOOGLE");
@@ -65,7 +60,7 @@ namespace gdoclib
             data.AddPostParameter("source", "examplecompany-perfectscan-1.2");
 
             var restRequest = new RestRequest();
-            restRequest.SendAsyncRequest(data, method, GDUserAuthCompleted);
+            restRequest.SendAsyncRequest(data, method, delegate(string response, WebHeaderCollection headers, HttpStatusCode status) { GDUserAuthCompleted(response, headers, status, authCompletedHandler); });
         }
 
         /// <summary>
@@ -73,15 +68,13 @@ namespace gdoclib
         /// </summary>
         public void GetAccountInfo(AccountCompletedEventHandler accountCompletedEventHandler)
         {
-            _accountCompletedEventHandler = accountCompletedEventHandler;
-
             var method = RestRequest.HttpMethod.Get;
             var data = new RestRequestDataGet(_gdAccountUrl);
             data.AddHeader("GData-Version", "3");
             data.AddHeader("Authorization", "GoogleLogin auth=" + _authToken);
 
             var restRequest = new RestRequest();
-            restRequest.SendAsyncRequest(data, method, GdAccountInfoCompleted);
+            restRequest.SendAsyncRequest(data, method, delegate(string response, WebHeaderCollection headers, HttpStatusCode status) { GdAccountInfoCompleted(response, headers, status, accountCompletedEventHandler); });
         }
 
         /// <summary>
@@ -89,8 +82,6 @@ namespace gdoclib
         /// </summary>
         public void GetDirContents(string dirId, GetDirContentsEventHandler getDirContentsEventHandler)
         {
-            _getDirContentsEventHandler = getDirContentsEventHandler;
-
             var method = RestRequest.HttpMethod.Get;
             // dirId is put into the URL as it is, so it must already be a valid path segment such
             // as a resource id.
@@ -100,7 +91,7 @@ namespace gdoclib
             data.AddHeader("Authorization", "GoogleLogin auth=" + _authToken);
 
             var restRequest = new RestRequest();
-            restRequest.SendAsyncRequest(data, method, GDGetDirContentsCompleted);
+            restRequest.SendAsyncRequest(data, method, delegate(string response, WebHeaderCollection headers, HttpStatusCode status) { GDGetDirContentsCompleted(response, headers, status, getDirContentsEventHandler); });
         }
 
         /// <summary>
@@ -108,8 +99,6 @@ namespace gdoclib
         /// </summary>
         public void CreateDirectory(string parentDirId, string dirName, CreateDirectoryEventHandler createDirectoryEventHandler)
         {
-            _createDirectoryEventHandler = createDirectoryEventHandler;
-
             var method = RestRequest.HttpMethod.Post;
             var data = new RestRequestDataPostMIME(_gdUrl + parentDirId + "/contents", RestRequestDataPostMIME.MimeType.Xml);
             data.AddHeader("GData-Version", "3");
@@ -120,7 +109,7 @@ namespace gdoclib
             data.AddFile("", "", "", newFolderXml);
 
             var restRequest = new RestRequest();
-            restRequest.SendAsyncRequest(data, method, GDCreateFolderCompleted);
+            restRequest.SendAsyncRequest(data, method, delegate(string response, WebHeaderCollection headers, HttpStatusCode status) { GDCreateFolderCompleted(response, headers, status, createDirectoryEventHandler); });
         }
 
         /// <summary>
@@ -130,9 +119,11 @@ namespace gdoclib
         {
             _uploadFileEventHandler = uploadFileEventHandler;
             // The whole file is held in memory for the chunked upload; its length must fit an int
-            // array size. A single Read call is relied on to fill the buffer.
+            // array size. A read may return fewer bytes than asked for.
             _uploadBytes = new byte[fileStream.Length];
-            fileStream.Read(_uploadBytes, 0, _uploadBytes.Length);
+            int readCount = 0, chunk;
+            while (readCount < _uploadBytes.Length && (chunk = fileStream.Read(_uploadBytes, readCount, _uploadBytes.Length - readCount)) > 0)
+                readCount += chunk;
             // -1 means no byte has been sent yet, so the first chunk begins at offset 0.
             _lastByteSent = -1;
             _uploadMimeType = mimeType;
@@ -158,7 +149,7 @@ namespace gdoclib
         /// Parses the ClientLogin reply, which lists "Key=value" pairs, and passes the Auth value
         /// to the caller.
         /// </summary>
-        private static void GDUserAuthCompleted(string response, WebHeaderCollection headers, HttpStatusCode status)
+        private static void GDUserAuthCompleted(string response, WebHeaderCollection headers, HttpStatusCode status, AuthCompletedEventHandler authCompletedHandler)
         {
             string authToken = "";
             if (status == HttpStatusCode.OK)
@@ -186,19 +177,19 @@ namespace gdoclib
                 }
             }
 
-            _authCompletedEventHandler(authToken, status);
+            authCompletedHandler(authToken, status);
         }
 
-        private void GdAccountInfoCompleted(string response, WebHeaderCollection headers, HttpStatusCode status)
+        private void GdAccountInfoCompleted(string response, WebHeaderCollection headers, HttpStatusCode status, AccountCompletedEventHandler accountCompletedEventHandler)
         {
-            _accountCompletedEventHandler(status);
+            accountCompletedEventHandler(status);
         }
 
         /// <summary>
         /// Builds the lists of subfolders and files from the Atom feed. The three subfolder lists
         /// stay parallel: the same index refers to the same folder.
         /// </summary>
-        private void GDGetDirContentsCompleted(string response, WebHeaderCollection headers, HttpStatusCode status)
+        private void GDGetDirContentsCompleted(string response, WebHeaderCollection headers, HttpStatusCode status, GetDirContentsEventHandler getDirContentsEventHandler)
         {
             string folderUploadId = "";
             var subDirs = new List<string>();
@@ -302,10 +293,10 @@ namespace gdoclib
 
             // On any failure the caller still gets the lists, possibly empty, along with the
             // status.
-            _getDirContentsEventHandler(folderUploadId, subDirs, subDirsIds, subDirsUploadIds, files, status);
+            getDirContentsEventHandler(folderUploadId, subDirs, subDirsIds, subDirsUploadIds, files, status);
         }
 
-        private void GDCreateFolderCompleted(string response, WebHeaderCollection headers, HttpStatusCode status)
+        private void GDCreateFolderCompleted(string response, WebHeaderCollection headers, HttpStatusCode status, CreateDirectoryEventHandler createDirectoryEventHandler)
         {
             var resourceId = "";
             if (status == HttpStatusCode.OK)
@@ -339,7 +330,7 @@ namespace gdoclib
 
             // The status is passed on unchanged; the reply body only gets parsed, and parse errors
             // are ignored.
-            _createDirectoryEventHandler(status);
+            createDirectoryEventHandler(status);
         }
 
         private void GDRequestUploadFileCompleted(string response, WebHeaderCollection headers, HttpStatusCode status)

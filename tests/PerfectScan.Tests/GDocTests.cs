@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using gdoclib;
 using Replacements;
 using Rest;
@@ -101,6 +102,44 @@ namespace PerfectScan.Tests
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal(bytes, _server.Root(_account).Files["Scan.pdf"]);
             Assert.Equal(new[] { "Scan.pdf" }, List(client, "folder:root").Files);
+        }
+
+        // Gives at most 1000 bytes a read, as a stream may.
+        class ShortReadStream : MemoryStream
+        {
+            public ShortReadStream(byte[] bytes) : base(bytes) { }
+            public override int Read(byte[] buffer, int offset, int count) { return base.Read(buffer, offset, Math.Min(count, 1000)); }
+        }
+
+        [Fact]
+        public void UploadsAllOfAStreamThatReadsInPieces()
+        {
+            var client = new GDocClient(Authenticate("right").Item1);
+            var bytes = new byte[5000];
+            new Random(1).NextBytes(bytes);
+
+            Async.Wait<HttpStatusCode>(done => client.UploadFile("Scan.pdf", new ShortReadStream(bytes), "folder:root", List(client, "folder:root").UploadId,
+                s => done(s), RestRequestDataPostMIME.MimeType.MIMETEXTPLAIN));
+
+            Assert.Equal(bytes, _server.Root(_account).Files["Scan.pdf"]);
+        }
+
+        [Fact]
+        public void OverlappingListingsEachReachTheirOwnCaller()
+        {
+            var client = new GDocClient(Authenticate("right").Item1);
+            Async.Wait<HttpStatusCode>(done => client.CreateDirectory("folder:root", "Scans", s => done(s)));
+            var scansId = List(client, "folder:root").SubDirIds[0];
+            Async.Wait<HttpStatusCode>(done => client.CreateDirectory(scansId, "2011", s => done(s)));
+            var root = new TaskCompletionSource<List<string>>();
+            var scans = new TaskCompletionSource<List<string>>();
+
+            client.GetDirContents("folder:root", (uploadId, subDirs, ids, uploadIds, files, status) => root.TrySetResult(subDirs));
+            client.GetDirContents(scansId, (uploadId, subDirs, ids, uploadIds, files, status) => scans.TrySetResult(subDirs));
+
+            Assert.True(Task.WaitAll(new Task[] { root.Task, scans.Task }, TimeSpan.FromSeconds(10)), "a caller got no result");
+            Assert.Equal(new[] { "Scans" }, root.Task.Result);
+            Assert.Equal(new[] { "2011" }, scans.Task.Result);
         }
     }
 }
