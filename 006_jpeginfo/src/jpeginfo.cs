@@ -73,9 +73,10 @@ namespace jpeginfo
 
 	  switch(segment)
 	    {
-	    // Only the 0xC0 marker fills the frame data; any other frame marker leaves Width, Height,
-	    // Components and Precision at zero.
-	    case 0xc0:
+	    // Every start-of-frame marker (baseline, extended, progressive, lossless; 0xC4, 0xC8 and
+	    // 0xCC are other segments) fills the frame data.
+	    case 0xc0: case 0xc1: case 0xc2: case 0xc3: case 0xc5: case 0xc6: case 0xc7:
+	    case 0xc9: case 0xca: case 0xcb: case 0xcd: case 0xce: case 0xcf:
 	      // Eight bytes cover the two length bytes plus the six fields ReadStartOfFrame takes, so
 	      // a shorter segment cannot overrun into the next one.
 	      if(segmentLen >= 8)

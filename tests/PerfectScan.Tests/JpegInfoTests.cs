@@ -8,7 +8,8 @@ namespace PerfectScan.Tests
         [Theory]
         [InlineData("colour.jpg", 64u, 48u, 3)]
         [InlineData("grey.jpg", 40u, 60u, 1)]
-        public void ReadsTheFrameOfABaselineJpeg(string name, uint width, uint height, byte components)
+        [InlineData("progressive.jpg", 64u, 48u, 3)]
+        public void ReadsTheFrameOfABaselineOrProgressiveJpeg(string name, uint width, uint height, byte components)
         {
             var info = new jpeginfo.jpeginfo(TestData.Open(name));
             Assert.True(info.IsJpeg);
