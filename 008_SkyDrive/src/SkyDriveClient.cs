@@ -82,7 +82,7 @@ namespace SkyDrive
             // _client stays null until authentication succeeds, so calling this or any later
             // operation before LoggedIn is true throws NullReferenceException.
             _client.GetCompleted += new EventHandler<LiveOperationCompletedEventArgs>(SDGetRootDirCompleted);
-            _client.GetAsync("me/skydrive");
+            _client.GetAsync("me/skydrive", "root");
         }
 
         public void GetDirContents(String dirId, GetDirContentsEventHandler getDirContentsEventHandler)
@@ -91,7 +91,7 @@ namespace SkyDrive
             _client.GetCompleted += new EventHandler<LiveOperationCompletedEventArgs>(SDGetDirContCompleted);
             // Appending "/files" to a folder id asks for that folder's children rather than the
             // folder itself.
-            _client.GetAsync(dirId + "/files");
+            _client.GetAsync(dirId + "/files", "files");
         }
 
         public void CreateDirectory(String parentDirId, String dirName, CreateDirectoryEventHandler createDirectoryEventHandler)
@@ -136,6 +136,9 @@ namespace SkyDrive
 
         private void SDGetRootDirCompleted(object sender, LiveOperationCompletedEventArgs e)
         {
+            // A folder listing's reply, which shares the GetCompleted event, is left to its own handler.
+            if (!"root".Equals(e.UserState))
+                return;
             // Detaching first makes this handler run once per GetRootDir call; a delegate built
             // from the same method and instance compares equal, so the one attached in GetRootDir
             // is the one removed.
@@ -143,21 +146,22 @@ namespace SkyDrive
 
             if (e.Error == null)
             {
+                String rootId, rootUploadLocation;
                 try
                 {
                     // A missing key or a value that is not a string throws, and the catch below
-                    // turns that into a failure callback.
+                    // turns that into a failure callback; the caller's own callback runs outside it.
                     IDictionary<string, object> result = e.Result;
-                    String rootId = (string)result["id"];
+                    rootId = (string)result["id"];
                     String rootName = (string)result["name"];
-                    String rootUploadLocation = (string)result["upload_location"];
-
-                    _getRootDirEventHandler(rootId, rootUploadLocation, HttpStatusCode.OK);
+                    rootUploadLocation = (string)result["upload_location"];
                 }
                 catch (Exception)
                 {
                     _getRootDirEventHandler("", "", HttpStatusCode.InternalServerError);
+                    return;
                 }
+                _getRootDirEventHandler(rootId, rootUploadLocation, HttpStatusCode.OK);
             }
             else
             {
@@ -167,21 +171,24 @@ namespace SkyDrive
 
         private void SDGetDirContCompleted(object sender, LiveOperationCompletedEventArgs e)
         {
+            // The root folder's reply, which shares the GetCompleted event, is left to its own handler.
+            if (!"files".Equals(e.UserState))
+                return;
             // Detaching here keeps a later GetRootDir result from also being handled as a folder
-            // listing, since both operations share the GetCompleted event.
+            // listing.
             _client.GetCompleted -= new EventHandler<LiveOperationCompletedEventArgs>(SDGetDirContCompleted); //unsubscribe to unwanted events
 
             if (e.Error == null)
             {
+                List<String> files = new List<string>();
+                List<String> subDirectories = new List<string>();
+                List<String> subDirectoriesUploadIds = new List<String>();
+                List<String> subDirectoriesIds = new List<String>();
                 try
                 {
                     IDictionary<string, object> result = e.Result;
                     List<Object> dataArr = (List<Object>)result["data"];
 
-                    List<String> files = new List<string>();
-                    List<String> subDirectories = new List<string>();
-                    List<String> subDirectoriesUploadIds = new List<String>();
-                    List<String> subDirectoriesIds = new List<String>();
                     for (int i = 0; i < dataArr.Count; i++)
                     {
                         Dictionary<String, Object> itemDictionary = (Dictionary<String, Object>)dataArr[i];
@@ -203,16 +210,17 @@ namespace SkyDrive
                             files.Add(fileName);
                         }
                     }
-
-                    // The first argument is always empty here, even on success.
-                    _getDirContentsEventHandler("", subDirectories, subDirectoriesIds, subDirectoriesUploadIds, files, HttpStatusCode.OK);
                 }
                 catch (Exception)
                 {
                     // Any malformed item fails the whole listing, and no partial lists are
                     // returned.
                     _getDirContentsEventHandler("", null, null, null, null, HttpStatusCode.InternalServerError);
+                    return;
                 }
+
+                // The first argument is always empty here, even on success.
+                _getDirContentsEventHandler("", subDirectories, subDirectoriesIds, subDirectoriesUploadIds, files, HttpStatusCode.OK);
             }
             else
             {

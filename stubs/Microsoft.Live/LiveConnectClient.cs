@@ -13,11 +13,13 @@ namespace Microsoft.Live
     {
         private Exception _error;
         private IDictionary<string, object> _result;
+        private object _userState;
 
-        internal LiveOperationCompletedEventArgs(Exception error, IDictionary<string, object> result)
+        internal LiveOperationCompletedEventArgs(Exception error, IDictionary<string, object> result, object userState)
         {
             _error = error;
             _result = result;
+            _userState = userState;
         }
 
         public Exception Error
@@ -28,6 +30,12 @@ namespace Microsoft.Live
         public IDictionary<string, object> Result
         {
             get { return _result; }
+        }
+
+        // The object the operation was started with.
+        public object UserState
+        {
+            get { return _userState; }
         }
     }
 
@@ -73,7 +81,7 @@ namespace Microsoft.Live
             }
         }
 
-        public void GetAsync(string path)
+        public void GetAsync(string path, object userState)
         {
             Exception error = null;
             IDictionary<string, object> result = null;
@@ -98,7 +106,7 @@ namespace Microsoft.Live
                     result["data"] = data;
                 }
             }
-            Raise(GetCompleted, error, result);
+            Raise(GetCompleted, error, result, userState);
         }
 
         public void PostAsync(string path, IDictionary<string, object> body)
@@ -118,7 +126,7 @@ namespace Microsoft.Live
                 else
                     result = Describe(NewItem("folder." + (++_lastId), (string)name, path, null));
             }
-            Raise(PostCompleted, error, result);
+            Raise(PostCompleted, error, result, null);
         }
 
         public void UploadAsync(string path, string fileName, Stream inputStream)
@@ -148,7 +156,7 @@ namespace Microsoft.Live
                     }
                 }
             }
-            Raise(UploadCompleted, error, result);
+            Raise(UploadCompleted, error, result, null);
         }
 
         private static Item NewItem(string id, string name, string parentId, byte[] bytes)
@@ -185,10 +193,10 @@ namespace Microsoft.Live
             return result;
         }
 
-        private void Raise(EventHandler<LiveOperationCompletedEventArgs> handler, Exception error, IDictionary<string, object> result)
+        private void Raise(EventHandler<LiveOperationCompletedEventArgs> handler, Exception error, IDictionary<string, object> result, object userState)
         {
             if (handler != null)
-                handler(this, new LiveOperationCompletedEventArgs(error, result));
+                handler(this, new LiveOperationCompletedEventArgs(error, result, userState));
         }
     }
 }
