@@ -85,6 +85,102 @@ namespace PerfectScan.Tests
                 AssertNear(corners, i, vertices[i].X, vertices[i].Y);
         }
 
+        [Fact]
+        public void TetragonDetectorPutsAMissingSideOnTheImagesBorder()
+        {
+            // The page runs off the left of a small image, so its left side is the border.
+            var corners = new double[,] { { -60, 30 }, { 246, 40 }, { 234, 170 }, { -60, 160 } };
+            var bitmap = new SimpleBitmap<int>(300, 200);
+            Array.Copy(DrawQuad(300, 200, corners), bitmap.Pixels, bitmap.Pixels.Length);
+
+            List<System.Windows.Point> vertices = new TetragonDetector(null).DetectVertices(bitmap);
+
+            AssertNear(new double[,] { { 0, 30 } }, 0, vertices[0].X, vertices[0].Y);
+            AssertNear(corners, 1, vertices[1].X, vertices[1].Y);
+            AssertNear(new double[,] { { 0, 160 } }, 0, vertices[3].X, vertices[3].Y);
+        }
+
+        [Fact]
+        public void TopNPixelsKeepsOnlyTheBrighterOfTwoClosePixels()
+        {
+            var image = new Image<short>(50, 20);
+            image.Data[10 * 50 + 10] = 100;
+            image.Data[10 * 50 + 12] = 90;
+            image.Data[10 * 50 + 40] = 50;
+            var top = new TopNPixels(2, 5);
+
+            top.GetTopNPixelsOnArea(image, 0, 0, 50, 20, 2, 5);
+
+            Assert.Equal(new[] { 10, 40 }, new[] { top.Pixels[0]._x, top.Pixels[1]._x });
+        }
+
+        static int[] Numbered(int count)
+        {
+            var pixels = new int[count];
+            for (int i = 0; i < count; i++)
+                pixels[i] = (i * 37) % 256 * 0x010101;
+            return pixels;
+        }
+
+        [Fact]
+        public void SimpleGradientSqareCoversEveryPixelButTheFirstRowAndColumn()
+        {
+            var data = new short[5 * 4];
+            for (int i = 0; i < data.Length; i++)
+                data[i] = (short)(i * i % 17);
+            Image<int> gradient;
+            int maxGradient = 0;
+
+            Processing.SimpleGradientSqare(new Image<short>(5, 4, data), out gradient, ref maxGradient);
+
+            int expectedMax = 0;
+            for (int y = 0; y < 4; y++)
+                for (int x = 0; x < 5; x++)
+                {
+                    int i = y * 5 + x;
+                    int expected = x == 0 || y == 0 ? 0 : (data[i] - data[i - 5]) * (data[i] - data[i - 5]) + (data[i] - data[i - 1]) * (data[i] - data[i - 1]);
+                    Assert.Equal(expected, gradient.Data[i]);
+                    expectedMax = Math.Max(expectedMax, expected);
+                }
+            Assert.Equal(expectedMax, maxGradient);
+        }
+
+        [Fact]
+        public void ResizeImageAveragesEveryInputRowWhenShrinking()
+        {
+            var pixels = new int[16];
+            for (int i = 0; i < 16; i++)
+                pixels[i] = 4 * i;
+            Image<int> result;
+
+            Processing.ResizeImage(new Image<int>(4, 4, pixels), 2, 2, out result);
+
+            Assert.Equal(new[] { 10, 18, 42, 50 }, result.Data);
+        }
+
+        [Theory]
+        [InlineData(1, 2, 1, 2)]
+        [InlineData(1, 2, 4, 5)]
+        [InlineData(0, 5, 4, 5)]
+        public void GrayscaleAndDownscaleForGradientOnAreaRedoesJustThatArea(int minX, int maxX, int minY, int maxY)
+        {
+            var image = new Image<int>(10, 10, Numbered(100));
+            Image<short> whole;
+            Processing.GrayscaleAndDownscaleForGradient(image, 2, out whole);
+            var area = new Image<short>(whole.Width, whole.Height);
+            for (int i = 0; i < area.Data.Length; i++)
+                area.Data[i] = -1;
+
+            Processing.GrayscaleAndDownscaleForGradientOnArea(image, 2, minX, maxX, minY, maxY, area);
+
+            for (int y = 0; y < whole.Height; y++)
+                for (int x = 0; x < whole.Width; x++)
+                {
+                    bool inside = x >= minX && x <= maxX && y >= minY && y <= maxY;
+                    Assert.Equal(inside ? whole.Data[y * whole.Width + x] : (short)-1, area.Data[y * whole.Width + x]);
+                }
+        }
+
         static imagelib.Rectangle Quad(double[,] c)
         {
             var r = new imagelib.Rectangle();

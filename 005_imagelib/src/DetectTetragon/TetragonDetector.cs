@@ -319,9 +319,10 @@ namespace DetectTetragon
             }
             else
             {
-                // it's needed as Sin is not linear near to 0
+                // it's needed as Sin is not linear near to 0; at theta 0 b is infinite even for ro
+                // 0, where the division would give NaN
                 cartesianLine.k = Math.Tan((PI / 2) + polarLine.theta);
-                cartesianLine.b = -polarLine.ro / Math.Sin(-polarLine.theta);
+                cartesianLine.b = polarLine.theta == 0.0 ? double.PositiveInfinity : -polarLine.ro / Math.Sin(-polarLine.theta);
             }
             return cartesianLine;
         }
@@ -632,9 +633,7 @@ namespace DetectTetragon
                 double sin = Math.Sin(_angle);
                 double cos = Math.Cos(_angle);
 
-                // Only an even count of points is used, so one last point is left out when the
-                // count is odd.
-                for (int i = 0; i < 2 * (votingPoints.Count / 2); i++)
+                for (int i = 0; i < votingPoints.Count; i++)
                 {
                     // Rows above the centre hold one tilt and rows below the other, both with the
                     // same step.

@@ -104,9 +104,9 @@ namespace imagelib
 			short[] data = inImage.Data;
 			int[] outData = outImage.Data;
 
-			// maxI marks the end of the current row. When it reaches Width*Height the last row has
+			// maxI marks the end of the current row. Once it passes Width*Height the last row has
 			// been processed.
-			while (maxI < maxX)
+			while (maxI <= maxX)
 			{
 				for (; i < maxI; i++)
 				{
@@ -125,11 +125,11 @@ namespace imagelib
 					iMinusOne++;
 				}
 				
-				// After a row, i lands on the last column of the next row; adding 2 moves it to
-				// column 1 of the row after that. With Width 10, i goes 19 -> 21.
-				i+=2;
-				iMinusWidth+=2;
-				iMinusOne+=2;
+				// After a row, i lands on column 0 of the next row; adding 1 moves it to column 1
+				// of that row. With Width 10, i goes 20 -> 21.
+				i++;
+				iMinusWidth++;
+				iMinusOne++;
 				maxI += inImage.Width;
 			}
 		}
@@ -316,7 +316,7 @@ namespace imagelib
 			int[] outData = outImage.Data;
 			int[] counter = new int[outImage.Width * outImage.Height];
 
-			while (maxXLoop < maxI)
+			while (maxXLoop <= maxI)
 			{
 				for (; i < maxXLoop; i++)
 				{
@@ -473,9 +473,9 @@ namespace imagelib
 				outPixelIndex += outSkip;
 			}
 
-			// If the stride did not end on outMaxY, emit the clamped last input row as the final
+			// If the stride stopped short of outMaxY, emit the clamped last input row as the final
 			// output row.
-			if (outPixelIndex / outImage.Width != outMaxY)
+			if (outPixelIndex / outImage.Width == outMaxY)
 			{
 				x = (minX) + (maxY) * inImage.Width;
 				x2 = (maxX) + (maxY) * inImage.Width;
@@ -486,7 +486,7 @@ namespace imagelib
 					outData[outPixelIndex++] = (short)(((pixelColor & 0xFF) + ((pixelColor & 0xFF00) >> 8) + ((pixelColor & 0xFF0000) >> 16)));
 				}
 
-				if (outPixelIndex % outImage.Width != 0)
+				if (outPixelIndex % outImage.Width != rowAddition)
 				{
 					int pixelColor = inData[x2];
 					outData[outPixelIndex++] = (short)(((pixelColor & 0xFF) + ((pixelColor & 0xFF00) >> 8) + ((pixelColor & 0xFF0000) >> 16)));

@@ -118,6 +118,7 @@ namespace imagelib
             int gradientThreshold = maxGradient/16;
             Tracer.RecordEnd("exrect_gradient");
 
+            Tracer.RecordStart("exrect_threshold");
             Image<byte> gradientThresholdImage = null;
             Processing.ThresholdPixels(gradientImage, gradientThreshold, out gradientThresholdImage);
             Tracer.RecordEnd("exrect_threshold");
@@ -137,8 +138,9 @@ namespace imagelib
 
             // Each band supplies one side, so the simple search relies on the band order kept by
             // BuildStandardEdgeAreas.
+            Tracer.RecordStart("exrect_best_rectangle");
             result = ExtractBestRectangle(tempEdges[0],tempEdges[1],tempEdges[2],tempEdges[3],gradientThresholdImage);
-            Tracer.RecordEnd("exrect_top_n_edges");
+            Tracer.RecordEnd("exrect_best_rectangle");
         }
 
         // ----------------------------------------------------------------------

@@ -105,9 +105,7 @@ namespace imagelib
             // N - size of _pixels array.
 
             int N = _pixels.Length;
-            // Starts at 1, so a close neighbour in slot 0 is never merged and may end up replaced
-            // instead.
-            for (int i1 = 1; i1 < N && _pixels[i1] != null; i1++)
+            for (int i1 = 0; i1 < N && _pixels[i1] != null; i1++)
             {
                 int dx = _pixels[i1]._x - newPixel._x;
                 int dy = _pixels[i1]._y - newPixel._y;
