@@ -154,6 +154,7 @@ namespace PerfectScan
                     if (nextSlideIndex != -1)
                     {
                         currentSlide.DisableInteraction();
+                        currentSlide.OnFlippedFrom();
                         currentSlideIndex = nextSlideIndex;
                         // The current slide switches before the animation starts, so
                         // OnAnimationCompleted acts on the slide being arrived at.
@@ -172,7 +173,6 @@ namespace PerfectScan
                         Storyboard.SetTarget(borderMoveAnimation, panelTranslate);
                         Storyboard.SetTargetProperty(borderMoveAnimation, new PropertyPath("(TranslateTransform.X)"));
 
-                        currentSlide.OnFlippedFrom();
                         // Flick handling is detached while the strip moves, so a second flick
                         // cannot start a new move from a stale position.
                         DisableInteraction();

@@ -156,15 +156,14 @@ namespace PerfectScan
             _dialogTerminator = terminator;
 
             // With a closing storyboard the callback waits for Completed, where TurnOff also runs;
-            // without one TurnOff is never called here, leaving the page disabled until the
-            // callback restores it.
+            // without one TurnOff runs here, before the callback.
             if (_closeDialogStoryboard != null)
             {
                 _closeDialogStoryboard.Begin();
             }
             else
             {
-                // Let the user handle the UI if we didn't provide a closing storyboard
+                TurnOff();
                 if (_onDialogCompletedCallback != null)
                 {
                     _onDialogCompletedCallback(this);

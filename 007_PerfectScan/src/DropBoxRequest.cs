@@ -356,8 +356,7 @@ namespace PerfectScan
         }
 
         /// <summary>
-        /// The retry count is not reset between pages, so the five retries are shared across the
-        /// whole document, not given per page.
+        /// The retry count is reset for each page, so every page gets up to five retries.
         /// </summary>
         private void UploadJpegFileCompleted(HttpStatusCode status)
         {
@@ -377,6 +376,8 @@ namespace PerfectScan
             else if (_uploadParameters.CurrentJpegIndex < _uploadParameters.DocManager.GetPageCount() - 1)
             {
                 _uploadParameters.CurrentJpegIndex = _uploadParameters.CurrentJpegIndex + 1;
+                // each page gets its own retries
+                _currTryCount = 0;
                 string statusMsg = "Uploading page " + (_uploadParameters.CurrentJpegIndex + 1).ToString() 
                                    + " of " + _uploadParameters.DocManager.GetPageCount().ToString();
                 _statusUpdate(statusMsg);

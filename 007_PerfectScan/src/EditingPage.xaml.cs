@@ -104,13 +104,14 @@ namespace PerfectScan
         }
 
         /// <summary>
-        /// The base handler is not called and nothing is cancelled here; a one-shot handler is
-        /// attached instead, and BackKeyPress runs it after this override returns.
+        /// A one-shot handler is attached, and the base raises BackKeyPress, which runs it after
+        /// the handlers already attached, such as an open dialog's.
         /// </summary>
         protected override void OnBackKeyPress(CancelEventArgs e)
         {
             // wait for the answer 
             BackKeyPress += new EventHandler<CancelEventArgs>(OnBackPressed);          
+            base.OnBackKeyPress(e);
         }
 
          void OnBackPressed(object sender, CancelEventArgs e)

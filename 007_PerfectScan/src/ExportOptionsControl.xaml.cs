@@ -54,11 +54,12 @@ namespace PerfectScan
 
         double ImageScalingFactor
         {
-            // Falls back to full scale before the list exists. Once it exists, the selected index
-            // must stay within scalingFactors, which the XAML keeps in step with its three items.
+            // Falls back to full scale before the list exists or while nothing is selected. The
+            // selected index must stay within scalingFactors, which the XAML keeps in step with
+            // its three items.
             get
             {
-                if (imageSizeInputList != null)
+                if (imageSizeInputList != null && imageSizeInputList.SelectedIndex >= 0)
                     return scalingFactors[imageSizeInputList.SelectedIndex];
 
                 return 1;
@@ -91,9 +92,9 @@ namespace PerfectScan
         {
             get
             {
-                // Returns 100 when the list is missing or its index is past the table. A negative
-                // index, as with no selection, is not caught by this check.
-                if (imageQualityInputList != null && imageQualityInputList.SelectedIndex < qualityCoefficients.Length)
+                // Returns 100 when the list is missing, nothing is selected or its index is past
+                // the table.
+                if (imageQualityInputList != null && imageQualityInputList.SelectedIndex >= 0 && imageQualityInputList.SelectedIndex < qualityCoefficients.Length)
                     return qualityCoefficients[imageQualityInputList.SelectedIndex];
 
                 return 100;

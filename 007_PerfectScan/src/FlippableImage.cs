@@ -103,12 +103,14 @@ namespace PerfectScan
 
         public override void OnFlippedFrom()
         { 
-            // Leaving the page drops the full bitmap and goes back to the thumbnail, so the next
-            // pinch decodes jpgStream again. For a camera page thumbnailBitmap is null, so the
-            // fitted transform below would then have no bitmap to measure.
-            fullBitmap = null;
-            displayBitmap = thumbnailBitmap;
-            image.Source = displayBitmap;
+            // Leaving a loaded page drops the full bitmap and goes back to the thumbnail, so the
+            // next pinch decodes jpgStream again. A camera page has no thumbnail and keeps its bitmap.
+            if (thumbnailBitmap != null)
+            {
+                fullBitmap = null;
+                displayBitmap = thumbnailBitmap;
+                image.Source = displayBitmap;
+            }
             // The fitted transform depends on displayBitmap's pixel size, so it must be recomputed
             // after the source changes and before currTransform is reset.
             InitFullScreenTransform();
@@ -294,6 +296,8 @@ namespace PerfectScan
             {
                 // we are already into standalone jpeg memory stream 
                 fullBitmap = new BitmapImage();
+                // An earlier decode left the stream at its end.
+                jpgStream.Seek(0, SeekOrigin.Begin);
                 fullBitmap.SetSource(jpgStream);
                 displayBitmap = fullBitmap;
                 image.Source = displayBitmap;
@@ -403,8 +407,14 @@ namespace PerfectScan
 
         //-----------------------------------------------------------------------------
         // OnStoryBoardCompleted just enables all gestures and handling, once animation is complete
+        //  The storyboard is stopped so that it no longer holds its end values over later local ones
         void OnStoryBoardCompleted(object sender, EventArgs e)
         {
+            animStoryBoard.Stop();
+            currTransform.ScaleX = fullScreenTransform.ScaleX;
+            currTransform.ScaleY = fullScreenTransform.ScaleY;
+            currTransform.TranslateX = fullScreenTransform.TranslateX;
+            currTransform.TranslateY = fullScreenTransform.TranslateY;
             EnableInteractionInternal();
         }
     }

@@ -257,7 +257,7 @@ namespace PerfectScan
                           _uploadParameters.UploadDirectoryId,
                           _uploadParameters.UploadDirectoryUploadId,
                           UploadPdfFileCompleted,
-                          RestRequestDataPostMIME.MimeType.MIMETEXTPLAIN);
+                          RestRequestDataPostMIME.MimeType.MIMEAPPLICATIONPDF);
     }
 
     private void UploadJpegs()
@@ -436,6 +436,8 @@ namespace PerfectScan
         if (_uploadParameters.CurrentJpegIndex < _uploadParameters.DocManager.GetPageCount() - 1)
         {
           _uploadParameters.CurrentJpegIndex++;
+          // each page gets its own retries
+          _currTryCount = 0;
 
           String        statusMsg =
             "Uploading page " + (_uploadParameters.CurrentJpegIndex + 1).ToString() +

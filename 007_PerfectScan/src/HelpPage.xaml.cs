@@ -53,11 +53,17 @@ namespace PerfectScan
                 int.TryParse(qsHelpPageIndex, out helpPageIndex);
 
             // The pivot items only exist once the page is loaded, so the selection is applied
-            // then.
-            Loaded += (w, h) =>
+            // then, once; coming back keeps the user's own selection.
+            if (e.NavigationMode != NavigationMode.Back)
             {
-                helpPivot.SelectedIndex = helpPageIndex;
-            };
+                RoutedEventHandler onLoaded = null;
+                onLoaded = (w, h) =>
+                {
+                    Loaded -= onLoaded;
+                    helpPivot.SelectedIndex = helpPageIndex;
+                };
+                Loaded += onLoaded;
+            }
 
             State.Clear();
         }

@@ -63,6 +63,8 @@ namespace PerfectScan
                 BitmapImage bi = new BitmapImage();
                 bi.SetSource(e.ChosenPhoto);
                 WriteableBitmap convertedBitmap = new WriteableBitmap(bi);
+                // decoded, so the photo's stream is done with
+                e.ChosenPhoto.Close();
                 convertedBitmap = PreprocessBitmap(convertedBitmap);
                 _acquisitionCompleted(convertedBitmap);
             }

@@ -574,7 +574,7 @@ namespace PerfectScan
             int newHeight = (int)(rectBorders[DOWN] - rectBorders[UP] + 1);
             Canvas cropDrawCanvas = new Canvas();
             cropDrawCanvas.Width = newWidth;
-            cropDrawCanvas.Height = newWidth;
+            cropDrawCanvas.Height = newHeight;
             RectangleGeometry viewClipRect = new RectangleGeometry();
             viewClipRect.Rect = new Rect(0, 0, newWidth, newHeight);
             cropDrawCanvas.Clip = viewClipRect;

@@ -217,9 +217,9 @@ namespace PerfectScan
             // create state structure
             ImageEnhancementWizardState wizardState = new ImageEnhancementWizardState();
 
-            // store files with images
+            // store files with images; the corrected one is written only once it exists
             wizardState._originalImageFileName = _tempOriginalImageFileName;
-            wizardState._correctedImageFileName = _tempCorrectedImageFileName;
+            wizardState._correctedImageFileName = _correctedBitmap != null ? _tempCorrectedImageFileName : null;
 
             // perspective correction parameters
             wizardState._correctionPoints = _corrPoints;

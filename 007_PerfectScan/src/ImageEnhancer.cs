@@ -219,7 +219,7 @@ namespace PerfectScan
             // window sum costs O(1).
             for (int i = 1; i < currBitmap.PixelHeight - sSize; i++)
             {
-                sErCri = sErCri - srediNizFaza1[i] + srediNizFaza1[i + sSize];
+                sErCri = sErCri - srediNizFaza1[i - 1] + srediNizFaza1[i + sSize - 1];
                 RCri[i] = sErCri;
             }
 
@@ -499,8 +499,8 @@ namespace PerfectScan
 
             byte low = (byte)FindFirstNonZeroValue(histogram);
             byte high = (byte)FindLastNonZeroValue(histogram);
-            // Guards against high ending up below low; an image of one flat colour still gives low
-            // == high, which makes the ratio in the mapping infinite.
+            // Guards against high ending up below low; an image of one flat colour gives low ==
+            // high, and the mapping then leaves that level as it is.
             high = (byte)Math.Max(high, low);
             //build enhancement mapping
             int[] mapping;
@@ -717,7 +717,8 @@ namespace PerfectScan
                 mapping[i] = opaque;
             }
 
-            double newValue = 0;
+            // A single level (low == high) has no range to stretch and keeps its value.
+            double newValue = high > low ? 0 : low;
             int intNewVal = 0;
             for (int i = low; i <= high; i++)
             {
@@ -744,7 +745,8 @@ namespace PerfectScan
                 mapping[i] = opaque;
             }
 
-            double newValue = 0;
+            // A single level (low == high) has no range to stretch and keeps its value.
+            double newValue = high > low ? 0 : low;
             int intNewVal = 0;
             for (int i = low; i <= high; i++)
             {

@@ -27,8 +27,8 @@ namespace PerfectScan
                 // The stream is read here and closed straight after.
                 image.SetSource(iss);
                 iss.Close();
-                isoFile.Dispose();
             }
+            isoFile.Dispose();
             return image;
         }
 

@@ -202,6 +202,17 @@ namespace PerfectScan
             Storyboard.SetTargetProperty(da3, new PropertyPath("(CompositeTransform.TranslateX)"));
             Storyboard.SetTargetProperty(da4, new PropertyPath("(CompositeTransform.TranslateY)"));
             Storyboard.SetTargetProperty(da5, new PropertyPath("(CompositeTransform.Rotation)"));
+            // Once done, the storyboard is stopped and its end values become the local ones, so
+            // that it no longer holds them over later local values such as undo's.
+            sb.Completed += delegate(object sender, EventArgs e)
+            {
+                sb.Stop();
+                currTransform.ScaleX = newTransfom.ScaleX;
+                currTransform.ScaleY = newTransfom.ScaleY;
+                currTransform.TranslateX = newTransfom.TranslateX;
+                currTransform.TranslateY = newTransfom.TranslateY;
+                currTransform.Rotation = newTransfom.Rotation;
+            };
             
             sb.Begin();
         }

@@ -352,9 +352,9 @@ namespace PerfectScan
             {
                 newTranslateX = 0;
             }
-            if (newTranslateX + currTextBox.ActualHeight / 2 > (currBitmap as BitmapSource).PixelWidth - 1)
+            if (newTranslateX + currTextBox.ActualWidth > (currBitmap as BitmapSource).PixelWidth - 1)
             {
-                newTranslateX = (currBitmap as BitmapSource).PixelWidth - 1 - currTextBox.ActualHeight / 2;
+                newTranslateX = (currBitmap as BitmapSource).PixelWidth - 1 - currTextBox.ActualWidth;
             }
             if (newTranslateY < 0)
             {
@@ -380,6 +380,9 @@ namespace PerfectScan
             // detach image canvas from clipping region
             clipCanvas.Children.Remove(imageClipCanvas);
             imageClipCanvas.RenderTransform = new TranslateTransform();  // undo fitting transform
+            // the labels' selection borders are not part of the output
+            foreach (TextBox textBox in textBoxes)
+                textBox.BorderBrush.Opacity = 0;
             output.Render(imageClipCanvas, null);
             // Invalidate makes the rendered pixels visible in the bitmap before it is returned.
             output.Invalidate();

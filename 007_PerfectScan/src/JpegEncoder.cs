@@ -28,9 +28,8 @@ namespace PerfectScan
             width = reader.ReadInt32();
             height = reader.ReadInt32();
             int jpegSize = reader.ReadInt32();
-            byte[] buffer = new byte[jpegSize];
-            // A single Read call fills the buffer with the recorded length of JPEG bytes.
-            reader.Read(buffer, 0, jpegSize);
+            // ReadBytes reads on until it has the recorded length of JPEG bytes or the file ends.
+            byte[] buffer = reader.ReadBytes(jpegSize);
             jpegStream = new MemoryStream(buffer);
             reader.Close();
         }

@@ -177,9 +177,10 @@ namespace PerfectScan
             }
             else
             {
-                // Image buttons are re-sourced rather than faded. This relies on the layout built
-                // by AddCaptionedButton: holder, then button, then content panel, with the image
-                // first.
+                // Image buttons are re-sourced, and undimmed in case Disable had no disabled image
+                // for them. This relies on the layout built by AddCaptionedButton: holder, then
+                // button, then content panel, with the image first.
+                elementsPanel.Children[elemIndex].Opacity = 1;
                 BitmapImage img = new BitmapImage(new Uri(enabledUrls[elemIndex], UriKind.RelativeOrAbsolute));
                 StackPanel sp = elementsPanel.Children[elemIndex] as StackPanel;
                 Button b = sp.Children[0] as Button;
@@ -235,6 +236,13 @@ namespace PerfectScan
 
             Storyboard.SetTarget(animX, currTransform);
             Storyboard.SetTargetProperty(animX, new PropertyPath("(TranslateTransform.Y)"));
+            // Once done, the storyboard is stopped and its end value becomes the local one, so
+            // that it no longer holds it over the value Hide sets.
+            stb.Completed += delegate(object sender, EventArgs e)
+            {
+                stb.Stop();
+                currTransform.Y = newTransfom.Y;
+            };
 
             stb.Begin();
         }

@@ -87,6 +87,8 @@ namespace PerfectScan
                 else
                 {                  
                     BitmapImage bmpImage = new BitmapImage();
+                    // The shared in-memory JPEG may have been read before, so it is rewound first.
+                    _pages[0].GetMemoryJpeg().Seek(0, System.IO.SeekOrigin.Begin);
                     bmpImage.SetSource(_pages[0].GetMemoryJpeg());
                     WriteableBitmap writableBitmap = new WriteableBitmap(bmpImage);
                     UpdateDocumentThumbnail(writableBitmap);                                        

@@ -214,10 +214,11 @@ namespace PerfectScan
             // names.
             for (int index = 0; index < fileNames.Length; index++)
             {
+                IsolatedStorageFileStream fileStream = null;
                 try
                 {
                     string fileName = fileNames[index];
-                    IsolatedStorageFileStream fileStream = new IsolatedStorageFileStream(FS.GetSignatureFilePath(fileName), FileMode.Open, store);
+                    fileStream = new IsolatedStorageFileStream(FS.GetSignatureFilePath(fileName), FileMode.Open, store);
 
                     WriteableBitmap wBitmap = BmpEncoder.Load(fileStream);
                     Image image = new Image();
@@ -231,7 +232,10 @@ namespace PerfectScan
                 catch (System.Exception)
                 {
                     //There may be a case when user touch a signature
-                    //while it is not completely saved. Nothing to do with it.
+                    //while it is not completely saved. Nothing to do with it
+                    //but to close the file.
+                    if (fileStream != null)
+                        fileStream.Close();
                 }
             }
 

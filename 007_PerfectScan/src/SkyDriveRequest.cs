@@ -59,6 +59,8 @@ namespace PerfectScan
         public void LogOut()
         {
             _sdClient = null;
+            // The next login, maybe as another account, fetches its own root.
+            _folderDict.Clear();
         }
 
         public delegate void GetRootFolderCompletedHandler(bool result, string message);
@@ -68,6 +70,7 @@ namespace PerfectScan
         public void GetRootFolder(GetRootFolderCompletedHandler getRootFolderCompletedHandler)
         {
             _getRootFolderCompletedHandler = getRootFolderCompletedHandler;
+            _currTryCount = 0;
             _sdClient.GetRootDir(GetRootDirCompleted);
         }
 
@@ -354,6 +357,8 @@ namespace PerfectScan
             else if (status == HttpStatusCode.OK && _uploadParameters.CurrentJpegIndex < _uploadParameters.DocManager.GetPageCount() - 1)
             {
                 _uploadParameters.CurrentJpegIndex++;
+                // each page gets its own retries
+                _currTryCount = 0;
                 string postStatusStr = "Uploading page " + (_uploadParameters.CurrentJpegIndex + 1) + " of " + _uploadParameters.DocManager.GetPageCount();
                 Deployment.Current.Dispatcher.BeginInvoke(_statusUpdate, postStatusStr);
                 PrepareJpegStream();

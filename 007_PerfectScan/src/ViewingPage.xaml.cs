@@ -306,6 +306,8 @@ namespace PerfectScan
         {
             if (DocumentManager.GetPageCount() > 0)
             {
+                // Unhooked first, so that entering viewing again does not subscribe it twice.
+                DocumentManager.ViewPageChanged -= new DocumentManager.ViewPageChangedHandler(OnViewPageChanged);
                 DocumentManager.ViewPageChanged +=new DocumentManager.ViewPageChangedHandler(OnViewPageChanged);
                 DocumentManager.SetMode(DocumentManager.MANAGE_MODE.VIEWING, viewCanvas, null);
                 var buttons = ApplicationBar.Buttons;
@@ -429,7 +431,8 @@ namespace PerfectScan
             }
 
             // Back is always navigated here, since the original Back press was cancelled to show
-            // the dialog.
+            // the dialog; clearing the shared document lets the next visit start a fresh scan.
+            DocumentManager = null;
             NavigationService.GoBack();
         }
 

@@ -188,7 +188,8 @@ namespace Rest
         {
             Xml,
             MIMETEXTPLAIN,
-            MIMEIMAGEJPEG
+            MIMEIMAGEJPEG,
+            MIMEAPPLICATIONPDF
         }
 
         private MimeType _mimeType;
@@ -215,6 +216,7 @@ namespace Rest
             {
                 case MimeType.Xml: return "application/atom+xml";
                 case MimeType.MIMEIMAGEJPEG: return "image/jpeg";
+                case MimeType.MIMEAPPLICATIONPDF: return "application/pdf";
                 default: return "text/plain";
             }
         }

@@ -97,7 +97,7 @@ namespace PerfectScan.Tests
             new Random(size).NextBytes(bytes);
 
             var status = Async.Wait<HttpStatusCode>(done => client.UploadFile("Scan.pdf", new MemoryStream(bytes), "folder:root", root.UploadId,
-                s => done(s), RestRequestDataPostMIME.MimeType.MIMETEXTPLAIN));
+                s => done(s), RestRequestDataPostMIME.MimeType.MIMEAPPLICATIONPDF));
 
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal(bytes, _server.Root(_account).Files["Scan.pdf"]);
@@ -119,7 +119,7 @@ namespace PerfectScan.Tests
             new Random(1).NextBytes(bytes);
 
             Async.Wait<HttpStatusCode>(done => client.UploadFile("Scan.pdf", new ShortReadStream(bytes), "folder:root", List(client, "folder:root").UploadId,
-                s => done(s), RestRequestDataPostMIME.MimeType.MIMETEXTPLAIN));
+                s => done(s), RestRequestDataPostMIME.MimeType.MIMEAPPLICATIONPDF));
 
             Assert.Equal(bytes, _server.Root(_account).Files["Scan.pdf"]);
         }
