@@ -90,7 +90,7 @@ namespace dropboxlib
         {
 
             RestRequestDataGet restRequestDataGet = new RestRequestDataGet(_dbAccountUrl);
-            RestRequest.HttpMethod method = RestRequest.HttpMethod.Get; ;
+            RestRequest.HttpMethod method = RestRequest.HttpMethod.Get;
 
 
             // append authentication to get request
