@@ -12,12 +12,12 @@ namespace debuglib {
         public static void LogException(Exception ex) {
             // The verbatim literals carry their line breaks into the text, and a null ex throws
             // NullReferenceException here before anything is built.
-            var errorJ = @"Message:
+            var errorText = @"Message:
 " + ex.Message + @"
 
 Call stack:
 " + ex.StackTrace;
-            System.Diagnostics.Debug.WriteLine(errorJ);
+            System.Diagnostics.Debug.WriteLine(errorText);
         }
         /// <summary>
         /// Logs an error message unless the debug constant is turned off, in which case it results in a no-op.
