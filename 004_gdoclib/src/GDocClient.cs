@@ -156,11 +156,11 @@ namespace gdoclib
             {
                 // An empty separator array makes Split break on white space, so each line of the
                 // reply becomes one token.
-                var separators1 = new char[0];
-                var separators2 = new[] { '=' };
-                foreach (var line in response.Split(separators1))
+                var whiteSpace = new char[0];
+                var keyValueSeparator = new[] { '=' };
+                foreach (var line in response.Split(whiteSpace))
                 {
-                    var tokens = line.Split(separators2);
+                    var tokens = line.Split(keyValueSeparator);
                     // A line without '=' would have only one token; only the Auth line is indexed
                     // at 1.
                     if (tokens[0] == "Auth")
