@@ -365,13 +365,12 @@ namespace DetectTetragon
 
             scaleFactor = Math.Max(factorWidth, factorHeight);
 
-            // Named rows and cols, but these hold the scaled width and height in that order.
-            int rows = bitmapRgb.Width / scaleFactor;
-            int cols = bitmapRgb.Height / scaleFactor;
+            int width = bitmapRgb.Width / scaleFactor;
+            int height = bitmapRgb.Height / scaleFactor;
 
             #region Transform the image back from 24 bit rgb to 8 bit grey_scale
 
-            SimpleBitmap<byte> gs = new SimpleBitmap<byte>(rows, cols);
+            SimpleBitmap<byte> gs = new SimpleBitmap<byte>(width, height);
 
             int[] pixels = bitmapRgb.Pixels;
             byte[] _pixelsGS = gs.Pixels;
@@ -413,15 +412,15 @@ namespace DetectTetragon
             int searchBeltEdge = (int)(gsBitmap.Height * _searchBeltPerc);
             for (int row = 1; row < searchBeltEdge; row++)
             {
-                int sme = (row - 1) * gsBitmap.Width;
-                int pme = (row + 1) * gsBitmap.Width;
+                int rowAbove = (row - 1) * gsBitmap.Width;
+                int rowBelow = (row + 1) * gsBitmap.Width;
                 int shift = row * gsBitmap.Width;
 
                 for (int col = 1; col < gsBitmap.Width - 1; col++)
                 {
                     // Horizontal component of the matrix
-                    short edge = (short)(-inPixels[sme + col - 1] - 2 * inPixels[sme + col] - inPixels[sme + col + 1]
-                            + inPixels[pme + col - 1] + 2 * inPixels[pme + col] + inPixels[pme + col + 1]);
+                    short edge = (short)(-inPixels[rowAbove + col - 1] - 2 * inPixels[rowAbove + col] - inPixels[rowAbove + col + 1]
+                            + inPixels[rowBelow + col - 1] + 2 * inPixels[rowBelow + col] + inPixels[rowBelow + col + 1]);
 
                     outPixels[shift + col] = (short)Math.Abs(edge);
 
@@ -436,15 +435,15 @@ namespace DetectTetragon
             // kernel stays inside the image.
             for (int row = gsBitmap.Height - 1 - searchBeltEdge; row < gsBitmap.Height - 1; row++)
             {
-                int sme = (row - 1) * gsBitmap.Width;
-                int pme = (row + 1) * gsBitmap.Width;
+                int rowAbove = (row - 1) * gsBitmap.Width;
+                int rowBelow = (row + 1) * gsBitmap.Width;
                 int shift = row * gsBitmap.Width;
 
                 for (int col = 1; col < gsBitmap.Width - 1; col++)
                 {
                     // Horizontal component of the matrix
-                    short edge = (short)(-inPixels[sme + col - 1] - 2 * inPixels[sme + col] - inPixels[sme + col + 1]
-                        + inPixels[pme + col - 1] + 2 * inPixels[pme + col] + inPixels[pme + col + 1]);
+                    short edge = (short)(-inPixels[rowAbove + col - 1] - 2 * inPixels[rowAbove + col] - inPixels[rowAbove + col + 1]
+                        + inPixels[rowBelow + col - 1] + 2 * inPixels[rowBelow + col] + inPixels[rowBelow + col + 1]);
 
                     outPixels[shift + col] = (short)Math.Abs(edge);
 
@@ -469,15 +468,15 @@ namespace DetectTetragon
             int searchBeltEdge = (int)(gsBitmap.Width * _searchBeltPerc);
             for (int row = 1; row < gsBitmap.Height - 1; row++)
             {
-                int sme = (row - 1) * gsBitmap.Width;
-                int pme = (row + 1) * gsBitmap.Width;
+                int rowAbove = (row - 1) * gsBitmap.Width;
+                int rowBelow = (row + 1) * gsBitmap.Width;
                 int shift = row * gsBitmap.Width;
 
                 for (int col = 1; col < searchBeltEdge; col++)
                 {
                     // Horizontal component of the matrix
-                    short edge = (short)(-inPixels[sme + col - 1] - 2 * inPixels[shift + col - 1] - inPixels[pme + col - 1]
-                        + inPixels[sme + col + 1] + 2 * inPixels[shift + col + 1] + inPixels[pme + col + 1]);
+                    short edge = (short)(-inPixels[rowAbove + col - 1] - 2 * inPixels[shift + col - 1] - inPixels[rowBelow + col - 1]
+                        + inPixels[rowAbove + col + 1] + 2 * inPixels[shift + col + 1] + inPixels[rowBelow + col + 1]);
 
                     outPixels[shift + col] = (short)Math.Abs(edge);
 
@@ -489,15 +488,15 @@ namespace DetectTetragon
             maxEdge = 0;
             for (int row = 1; row < gsBitmap.Height - 1; row++)
             {
-                int sme = (row - 1) * gsBitmap.Width;
-                int pme = (row + 1) * gsBitmap.Width;
+                int rowAbove = (row - 1) * gsBitmap.Width;
+                int rowBelow = (row + 1) * gsBitmap.Width;
                 int shift = row * gsBitmap.Width;
 
                 for (int col = gsBitmap.Width - 1 - searchBeltEdge; col < gsBitmap.Width - 1; col++)
                 {
                     // Horizontal component of the matrix
-                    short edge = (short)(-inPixels[sme + col - 1] - 2 * inPixels[shift + col - 1] - inPixels[pme + col - 1]
-                        + inPixels[sme + col + 1] + 2 * inPixels[shift + col + 1] + inPixels[pme + col + 1]);
+                    short edge = (short)(-inPixels[rowAbove + col - 1] - 2 * inPixels[shift + col - 1] - inPixels[rowBelow + col - 1]
+                        + inPixels[rowAbove + col + 1] + 2 * inPixels[shift + col + 1] + inPixels[rowBelow + col + 1]);
 
                     outPixels[shift + col] = (short)Math.Abs(edge);
 

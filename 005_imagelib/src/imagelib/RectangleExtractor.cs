@@ -260,7 +260,7 @@ namespace imagelib
             return true;
         }
 
-        // ยจ----------------------------------------------------------------------
+        // ----------------------------------------------------------------------
         private static bool PixelInCheck(SVector2d vertex, double width, double height)
         {
             // The checks on the upper bound are strict, and the caller passes size minus 0.5, so
