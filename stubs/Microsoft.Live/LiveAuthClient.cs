@@ -1,5 +1,5 @@
 // Stand-in for the Live SDK's sign-in (Microsoft.Live: LiveAuthClient, LiveConnectSession,
-// LoginCompletedEventArgs), with the members 008_SkyDrive calls. Sign-in is a plain stand-in: it
+// LoginCompletedEventArgs), with the members SkyDriveClient calls. Sign-in is a plain stand-in: it
 // connects at once, unless a test's own call to FailSignIns has set an error.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the Live SDK's LiveConnectClient (Microsoft.Live), with the members 008_SkyDrive
+// Stand-in for the Live SDK's LiveConnectClient (Microsoft.Live), with the members SkyDriveClient
 // calls, over a small in-memory SkyDrive: "me/skydrive" is the root folder, "{id}/files" lists a
 // folder's children, PostAsync creates a folder under the given one and UploadAsync stores a
 // file's bytes in it. Results have the shapes of the Live SDK's parsed JSON: a dictionary, lists
