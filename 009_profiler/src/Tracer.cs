@@ -37,9 +37,9 @@ public class Tracer {
     public static string Raport {get {
         string ret = "";
         if(_trace != null)
-            foreach (var global in _trace) {
-                ret = ret+global.Key+" c="+global.Value.count+" t="+
-                    (global.Value.totalTime/10000).ToString()+" ms\n";
+            foreach (var entry in _trace) {
+                ret = ret+entry.Key+" c="+entry.Value.count+" t="+
+                    (entry.Value.totalTime/TimeSpan.TicksPerMillisecond).ToString()+" ms\n";
                 }
         return ret;
         }}
