@@ -83,7 +83,7 @@ namespace PerfectScan
                             }
                             else if (currElem == _elementNameStrings[(int)ELEMENT_NAMES.IS_NAMED])
                             {
-                                _isNameSaved = (reader.Value == "1");
+                                _isNameSaved = (reader.Value == _TRUE);
                             }
                             else if (currElem == _elementNameStrings[(int)ELEMENT_NAMES.DATETIME])
                             {

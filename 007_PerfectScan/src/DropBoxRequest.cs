@@ -326,7 +326,7 @@ namespace PerfectScan
         /// </summary>
         private void UploadPdfFileCompleted(HttpStatusCode status)
         {
-            if ((int)status != 200)
+            if (status != HttpStatusCode.OK)
             {
                 if (_currTryCount < _maxTryCount)
                 {
@@ -344,7 +344,7 @@ namespace PerfectScan
             // operation.
             _uploadParameters = null;
 
-            if ((int)status != 200)
+            if (status != HttpStatusCode.OK)
             {
                 _uploadCompletedHandler(false, "Upload failed. Check you network connectivity and try again.\nError: "
                     + Utils.HttpStatusCode2String(status));
@@ -360,7 +360,7 @@ namespace PerfectScan
         /// </summary>
         private void UploadJpegFileCompleted(HttpStatusCode status)
         {
-            if ((int)status != 200)
+            if (status != HttpStatusCode.OK)
             {
                 if (_currTryCount < _maxTryCount)
                 {
@@ -391,7 +391,7 @@ namespace PerfectScan
 
             _uploadParameters = null;
 
-            if ((int)status != 200)
+            if (status != HttpStatusCode.OK)
             {
                 _uploadCompletedHandler(false, "Upload failed. Check you network connectivity and try again.\nError: "
                     + Utils.HttpStatusCode2String(status));
@@ -404,7 +404,7 @@ namespace PerfectScan
 
 		private void OnDropboxAuthCompleted(string token, string secret, HttpStatusCode status)
 		{
-            if ((int)status == 200)
+            if (status == HttpStatusCode.OK)
 			{
 				_dropBoxToken = token;
 				_dropBoxSecret = secret;
@@ -432,7 +432,7 @@ namespace PerfectScan
 
 		private void OnDropboxAccountGet(string name, HttpStatusCode status)
 		{
-            if ((int)status == 200)
+            if (status == HttpStatusCode.OK)
 			{
                 _accountCompletedHandler(name, true, "");
 			}
@@ -453,7 +453,7 @@ namespace PerfectScan
 
 		private void OnDirContentsCompleted(string dir, List<string> subDirs, List<string> files, HttpStatusCode status)
 		{
-            if ((int)status == 200)
+            if (status == HttpStatusCode.OK)
 			{
                 _getDirContentsCompletedHandler(dir, subDirs, files, true, "");
 			}
@@ -475,7 +475,7 @@ namespace PerfectScan
 
 		private void OnCreateDirectoryCompleted(HttpStatusCode status)
 		{
-            if ((int)status == 200)
+            if (status == HttpStatusCode.OK)
             {
                 _createDirectoryCompletedHandler(true, "");
             }

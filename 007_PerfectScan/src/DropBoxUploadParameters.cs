@@ -14,7 +14,7 @@ namespace PerfectScan
     {
         // Common
         private DocumentManager _docManger;
-        private ExportOptions _exportOptionsOptions;
+        private ExportOptions _exportOptions;
 
 
         // Upload Files
@@ -51,8 +51,8 @@ namespace PerfectScan
 
         public ExportOptions ExportOptions
         {
-            get { return _exportOptionsOptions; }
-            set { _exportOptionsOptions = value; }
+            get { return _exportOptions; }
+            set { _exportOptions = value; }
         }
 
         public string UploadDirectory
