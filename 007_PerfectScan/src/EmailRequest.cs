@@ -420,7 +420,7 @@ namespace PerfectScan
 					string[] tokens = response.Split('\n');
 					// A session-info reply must have at least 4 lines, with the request id on line
 					// 2 and the session id on line 3.
-					if(tokens.Length < 2 + 2 ) {
+					if(tokens.Length < 4) {
 						if (_emailRequestCompleted != null)
 							_emailRequestCompleted(EmailRequestStatusEnum.ServerError);
 						return;

@@ -37,12 +37,12 @@ namespace PerfectScan
             try
             {
                 string data = raport as string;
-                RestRequestDataPostMPF restRequest = new RestRequestDataPostMPF(EvvarenServerProperties.RaportUrl);
-                restRequest.AddPostParameter("clientId", EvvarenServerProperties.ClientId.ToString());
-                restRequest.AddPostParameter("raportText", data);
-                restRequest.AddPostParameter("password3391", password);
+                RestRequestDataPostMPF postData = new RestRequestDataPostMPF(EvvarenServerProperties.RaportUrl);
+                postData.AddPostParameter("clientId", EvvarenServerProperties.ClientId.ToString());
+                postData.AddPostParameter("raportText", data);
+                postData.AddPostParameter("password3391", password);
                 RestRequest request = new RestRequest();
-                request.SendAsyncRequest(restRequest, RestRequest.HttpMethod.Post, RequestCompletedEventHandler);
+                request.SendAsyncRequest(postData, RestRequest.HttpMethod.Post, RequestCompletedEventHandler);
             }
             catch { }
         }

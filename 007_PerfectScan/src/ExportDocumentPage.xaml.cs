@@ -92,14 +92,12 @@ namespace PerfectScan
             // value that is not a string.
             if (IsolatedStorageSettings.ApplicationSettings.TryGetValue(_dropBoxUserKey, out obj) && obj is string)
             {
-                string s = obj as string;
-                dropBoxUserTextBox.Text = s;
+                dropBoxUserTextBox.Text = obj as string;
             }
 
             if (IsolatedStorageSettings.ApplicationSettings.TryGetValue(_gdocUserKey, out obj) && obj is string)
             {
-                String s = obj as string;
-                gdocUserTextBox.Text = s;
+                gdocUserTextBox.Text = obj as string;
             }
         }
 

@@ -19,7 +19,7 @@ namespace PerfectScan
 
         private PageFormatType _format;
 
-        public PageFormat() { _format = PageFormatType.Letter; }
+        public PageFormat() { _format = _defaultFormat; }
         public PageFormat(PageFormatType format) { _format = format; }
         /// <summary>
         /// Lets a PageFormat be compared or switched on directly as the enum value.
@@ -72,7 +72,7 @@ namespace PerfectScan
 
         private PageOrientationType _orientation;
 
-        public PageOrientation() { _orientation = PageOrientationType.Portrait; }
+        public PageOrientation() { _orientation = _defaultOrientation; }
         public PageOrientation(PageOrientationType orientation) { _orientation = orientation; }
         public static implicit operator PageOrientationType(PageOrientation pageOrientation) { return pageOrientation._orientation; }
         new public string ToString()

@@ -70,18 +70,18 @@ namespace PerfectScan
                 // index wins because the comparison is strict, e.g. 0.625 selects 0.75.
                 if (imageSizeInputList != null)
                 {
-                    int iseletectedIndex = 0;
+                    int iSelectedIndex = 0;
                     double distanceMin = Double.MaxValue;
                     for (int i = 0; i < scalingFactors.Length; i++)
                     {
                         double distance = Math.Abs(scalingFactors[i] - value);
                         if (distance < distanceMin)
                         {
-                            iseletectedIndex = i;
+                            iSelectedIndex = i;
                             distanceMin = distance;
                         }
                     }
-                    imageSizeInputList.SelectedIndex = iseletectedIndex;
+                    imageSizeInputList.SelectedIndex = iSelectedIndex;
                 }
             }
         }
@@ -147,13 +147,13 @@ namespace PerfectScan
                 if (letterRadioButton == null || legalRadioButton == null || a4RadioButton == null)
                     return PageFormatType.Letter;
                 
-                if (letterRadioButton.IsChecked == true && letterRadioButton.IsChecked == true)
+                if (letterRadioButton.IsChecked == true)
                     return PageFormatType.Letter;
 
-                if (legalRadioButton.IsChecked == true && legalRadioButton.IsChecked == true)
+                if (legalRadioButton.IsChecked == true)
                     return PageFormatType.Legal;
 
-                if (a4RadioButton.IsChecked == true && a4RadioButton.IsChecked == true)
+                if (a4RadioButton.IsChecked == true)
                     return PageFormatType.A4;
 
                 return PageFormatType.Letter;
