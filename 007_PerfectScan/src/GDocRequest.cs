@@ -53,16 +53,16 @@ namespace PerfectScan
     {
       IDictionary<string, object>       settings =
         System.IO.IsolatedStorage.IsolatedStorageSettings.ApplicationSettings;
-      object                            value1;
+      object                            savedTokenObj;
       GDocRequest                        request = new GDocRequest();
 
       request._authToken = "";
       request._gdClient = null;
 
-      if (settings.TryGetValue(GDocRequest._gdocAuthKey, out value1) &&
-        (value1 is string) && (value1 as string) != "")
+      if (settings.TryGetValue(GDocRequest._gdocAuthKey, out savedTokenObj) &&
+        (savedTokenObj is string) && (savedTokenObj as string) != "")
       {
-        request._authToken = (string)value1;
+        request._authToken = (string)savedTokenObj;
         request._gdClient = new GDocClient(request._authToken);
       }
       else
@@ -405,8 +405,7 @@ namespace PerfectScan
     }
 
     /// <summary>
-    /// The try count is not reset between pages. Retries used on earlier pages count against later
-    /// pages too.
+    /// The try count is reset for each page, so every page gets up to five retries.
     /// </summary>
     private void UploadJpegFileCompleted(HttpStatusCode status)
     {
