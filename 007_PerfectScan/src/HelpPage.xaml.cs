@@ -57,7 +57,7 @@ namespace PerfectScan
             if (e.NavigationMode != NavigationMode.Back)
             {
                 RoutedEventHandler onLoaded = null;
-                onLoaded = (w, h) =>
+                onLoaded = (sender, args) =>
                 {
                     Loaded -= onLoaded;
                     helpPivot.SelectedIndex = helpPageIndex;

@@ -27,9 +27,9 @@ namespace PerfectScan
         private int clipWidth;
         private int clipHeight;
 
-        private static byte RED = (byte)2;
-        private static byte GREEN = (byte)1;
-        private static byte BLUE = (byte)0;
+        private static byte RED = 2;
+        private static byte GREEN = 1;
+        private static byte BLUE = 0;
         private static int opaque = (255 << 24);
 
         /// <summary>
@@ -136,18 +136,18 @@ namespace PerfectScan
             // so the whole bitmap stays visible. For example, a 1000x2000 bitmap in a 480x700 clip
             // gives 0.48 by width and 0.35 by height, so 0.35 is used and dx = (480 - 350) / 2 =
             // 65.
-            double scaleFactor_SX_SY = (1.0 * clipWidth) / currBitmapWidth;
+            double widthScale = (1.0 * clipWidth) / currBitmapWidth;
 
-            double scaleFactor_SMin = (1.0 * clipHeight) / (currBitmapHeight);
+            double heightScale = (1.0 * clipHeight) / (currBitmapHeight);
 
-            double scaleFactor = scaleFactor_SX_SY;
+            double scaleFactor = widthScale;
 
             double dx = 0;
             double dy = ((clipHeight) - scaleFactor * currBitmapHeight) / 2;
 
-            if (scaleFactor_SMin < scaleFactor_SX_SY)
+            if (heightScale < widthScale)
             {
-                scaleFactor = scaleFactor_SMin;
+                scaleFactor = heightScale;
                 dx = (clipWidth - scaleFactor * currBitmapWidth) / 2;
                 dy = 0;
             }
@@ -173,8 +173,8 @@ namespace PerfectScan
             {
                 sSize = 1;
             }
-            // This cap keeps RCri at least one element long; the method still needs a bitmap at
-            // least two rows high, because srediNizFaza1[1] is read.
+            // This cap keeps windowSums at least one element long; the method still needs a bitmap
+            // at least two rows high, because rowDifferences[1] is read.
             if (sSize > currBitmap.PixelHeight - 1)
             {
                 sSize = currBitmap.PixelHeight - 1;
@@ -186,13 +186,13 @@ namespace PerfectScan
             int[] pixels = currBitmap.Pixels;
 
             double[] sums = new double[currBitmap.PixelHeight];
-            double[] srediNizFaza1 = new double[currBitmap.PixelHeight];
-            double[] RCri = new double[currBitmap.PixelHeight - sSize];
+            double[] rowDifferences = new double[currBitmap.PixelHeight];
+            double[] windowSums = new double[currBitmap.PixelHeight - sSize];
 
             for (int i = 0; i < currBitmap.PixelHeight; i++)
             {
                 sums[i] = 0;
-                srediNizFaza1[i] = 0;
+                rowDifferences[i] = 0;
                 // Only every third column is sampled, and the cast to byte keeps only the blue
                 // channel, which gives a cheap brightness sum for each row.
                 for (int j = 0; j < currBitmap.PixelWidth; j += 3)
@@ -203,39 +203,39 @@ namespace PerfectScan
 
             for (int i = 1; i < currBitmap.PixelHeight; i++)
             {
-                srediNizFaza1[i] = Math.Abs(sums[i] - sums[i - 1]);
+                rowDifferences[i] = Math.Abs(sums[i] - sums[i - 1]);
             }
             // Row 0 has no row above it, so it takes the difference of row 1.
-            srediNizFaza1[0] = srediNizFaza1[1];
+            rowDifferences[0] = rowDifferences[1];
 
-            double sErCri = 0;
+            double windowSum = 0;
             for (int i = 0; i < sSize; i++)
             {
-                sErCri += srediNizFaza1[i];
+                windowSum += rowDifferences[i];
             }
-            RCri[0] = sErCri;
+            windowSums[0] = windowSum;
 
             // Sliding window: each step drops one row's difference and adds the next one, so every
             // window sum costs O(1).
             for (int i = 1; i < currBitmap.PixelHeight - sSize; i++)
             {
-                sErCri = sErCri - srediNizFaza1[i - 1] + srediNizFaza1[i + sSize - 1];
-                RCri[i] = sErCri;
+                windowSum = windowSum - rowDifferences[i - 1] + rowDifferences[i + sSize - 1];
+                windowSums[i] = windowSum;
             }
 
-            int MaxRedIndex = 0;
-            double MaxRedValue = RCri[0];
+            int maxRowIndex = 0;
+            double maxRowValue = windowSums[0];
             // A strict greater-than keeps the topmost strip when two strips tie.
             for (int i = 1; i < currBitmap.PixelHeight - sSize; i++)
             {
-                if (RCri[i] > MaxRedValue)
+                if (windowSums[i] > maxRowValue)
                 {
-                    MaxRedValue = RCri[i];
-                    MaxRedIndex = i;
+                    maxRowValue = windowSums[i];
+                    maxRowIndex = i;
                 }
             }
 
-            return new Rect(dx, MaxRedIndex, width, sSize);
+            return new Rect(dx, maxRowIndex, width, sSize);
         }
 
         /// <summary>
@@ -373,7 +373,7 @@ namespace PerfectScan
             {
                 if (i <= optThreshold)
                 {
-                    grayValToBlackWhite[i] = -16777216;
+                    grayValToBlackWhite[i] = opaque;
                 }
                 else
                 {
@@ -542,10 +542,10 @@ namespace PerfectScan
             int[] values = new int[256];
 
             //build new value-mapping
-            byte minValue = (byte)0;
+            byte minValue = 0;
             if (brightnessOffset > 0)
             {
-                minValue = (byte)255; //if value is positive, change mini to 255
+                minValue = 255; //if value is positive, change mini to 255
             }
             for (int i = 0; i < 256; i++)
             {
@@ -562,7 +562,7 @@ namespace PerfectScan
             }
             for (int i = min; i <= max; i++)
             {
-                values[i] = (int)(i + brightnessOffset);
+                values[i] = i + brightnessOffset;
             }
 
             byte[] rgb = new byte[3];
