@@ -223,18 +223,18 @@ namespace PerfectScan
             {
                 // Если есть запись о модификации данной копии изображения, то она востанавливается
                 double[] borders = (double[])operParams;
-                cropRect[0] = borders[0];
-                cropRect[1] = borders[1];
-                cropRect[2] = borders[2];
-                cropRect[3] = borders[3];
+                cropRect[UP] = borders[UP];
+                cropRect[RIGHT] = borders[RIGHT];
+                cropRect[DOWN] = borders[DOWN];
+                cropRect[LEFT] = borders[LEFT];
             }
             else
             {
                 // Иначе, отображается новая неподрезанная копия данного изображения
-                cropRect[0] = (currBitmap.PixelHeight / 10);
-                cropRect[1] = (9 * currBitmap.PixelWidth / 10);
-                cropRect[2] = (9 * currBitmap.PixelHeight / 10);
-                cropRect[3] = (currBitmap.PixelWidth / 10);
+                cropRect[UP] = (currBitmap.PixelHeight / 10);
+                cropRect[RIGHT] = (9 * currBitmap.PixelWidth / 10);
+                cropRect[DOWN] = (9 * currBitmap.PixelHeight / 10);
+                cropRect[LEFT] = (currBitmap.PixelWidth / 10);
             }
 
             // Moves the strips onto the values just set; without this they would stay at their
@@ -265,10 +265,10 @@ namespace PerfectScan
             if (cropRect != null)
             {
                 borders = new double[4];
-                borders[0] = cropRect[0];
-                borders[1] = cropRect[1];
-                borders[2] = cropRect[2];
-                borders[3] = cropRect[3];
+                borders[UP] = cropRect[UP];
+                borders[RIGHT] = cropRect[RIGHT];
+                borders[DOWN] = cropRect[DOWN];
+                borders[LEFT] = cropRect[LEFT];
             }
 
             return borders;
@@ -438,19 +438,19 @@ namespace PerfectScan
             originalValue = cropRect[correctionSide];
             if (Math.Abs(cropRect[DOWN] - mouseY) < minDiff)
             {
-                minDiff = Math.Abs(Math.Abs(cropRect[DOWN] - mouseY));
+                minDiff = Math.Abs(cropRect[DOWN] - mouseY);
                 correctionSide = DOWN;
                 originalValue = cropRect[correctionSide];
             }
             if (Math.Abs(cropRect[RIGHT] - mouseX) < minDiff)
             {
-                minDiff = Math.Abs(Math.Abs(cropRect[RIGHT] - mouseX));
+                minDiff = Math.Abs(cropRect[RIGHT] - mouseX);
                 correctionSide = RIGHT;
                 originalValue = cropRect[correctionSide];
             }
             if (Math.Abs(cropRect[LEFT] - mouseX) < minDiff)
             {
-                minDiff = Math.Abs(Math.Abs(cropRect[LEFT] - mouseX));
+                minDiff = Math.Abs(cropRect[LEFT] - mouseX);
                 correctionSide = LEFT;
                 originalValue = cropRect[correctionSide];
             }
