@@ -65,8 +65,7 @@ namespace PerfectScan
                 storage.ContainsKey(CORRECTED_IMAGE_FILE_NAME) &&
                 storage.ContainsKey(CORRECTION_POINTS) &&
                 storage.ContainsKey(EDIT_MODE) &&
-                storage.ContainsKey(OPERATION_PARAMS) &&
-                true)
+                storage.ContainsKey(OPERATION_PARAMS))
             {
                 // retreive data
                 wizardState = new ImageEnhancementWizardState();

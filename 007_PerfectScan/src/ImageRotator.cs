@@ -165,43 +165,43 @@ namespace PerfectScan
 
             Duration duration = new Duration(TimeSpan.FromSeconds(0.15));
 
-            DoubleAnimation da1 = new DoubleAnimation();
-            DoubleAnimation da2 = new DoubleAnimation();
-            DoubleAnimation da3 = new DoubleAnimation();
-            DoubleAnimation da4 = new DoubleAnimation();
-            DoubleAnimation da5 = new DoubleAnimation();
+            DoubleAnimation scaleXAnimation = new DoubleAnimation();
+            DoubleAnimation scaleYAnimation = new DoubleAnimation();
+            DoubleAnimation translateXAnimation = new DoubleAnimation();
+            DoubleAnimation translateYAnimation = new DoubleAnimation();
+            DoubleAnimation rotationAnimation = new DoubleAnimation();
 
-            da1.Duration = duration;
-            da2.Duration = duration;
-            da3.Duration = duration;
-            da4.Duration = duration;
-            da5.Duration = duration;
+            scaleXAnimation.Duration = duration;
+            scaleYAnimation.Duration = duration;
+            translateXAnimation.Duration = duration;
+            translateYAnimation.Duration = duration;
+            rotationAnimation.Duration = duration;
 
-            da1.To = newTransfom.ScaleX;
-            da2.To = newTransfom.ScaleY;
-            da3.To = newTransfom.TranslateX;
-            da4.To = newTransfom.TranslateY;
-            da5.To = newTransfom.Rotation;
+            scaleXAnimation.To = newTransfom.ScaleX;
+            scaleYAnimation.To = newTransfom.ScaleY;
+            translateXAnimation.To = newTransfom.TranslateX;
+            translateYAnimation.To = newTransfom.TranslateY;
+            rotationAnimation.To = newTransfom.Rotation;
 
             Storyboard sb = new Storyboard();
             sb.Duration = duration;
 
-            sb.Children.Add(da1);
-            sb.Children.Add(da2);
-            sb.Children.Add(da3);
-            sb.Children.Add(da4);
-            sb.Children.Add(da5);
+            sb.Children.Add(scaleXAnimation);
+            sb.Children.Add(scaleYAnimation);
+            sb.Children.Add(translateXAnimation);
+            sb.Children.Add(translateYAnimation);
+            sb.Children.Add(rotationAnimation);
 
-            Storyboard.SetTarget(da1, currTransform);
-            Storyboard.SetTarget(da2, currTransform);
-            Storyboard.SetTarget(da3, currTransform);
-            Storyboard.SetTarget(da4, currTransform);
-            Storyboard.SetTarget(da5, currTransform);
-            Storyboard.SetTargetProperty(da1, new PropertyPath("(CompositeTransform.ScaleX)"));
-            Storyboard.SetTargetProperty(da2, new PropertyPath("(CompositeTransform.ScaleY)"));
-            Storyboard.SetTargetProperty(da3, new PropertyPath("(CompositeTransform.TranslateX)"));
-            Storyboard.SetTargetProperty(da4, new PropertyPath("(CompositeTransform.TranslateY)"));
-            Storyboard.SetTargetProperty(da5, new PropertyPath("(CompositeTransform.Rotation)"));
+            Storyboard.SetTarget(scaleXAnimation, currTransform);
+            Storyboard.SetTarget(scaleYAnimation, currTransform);
+            Storyboard.SetTarget(translateXAnimation, currTransform);
+            Storyboard.SetTarget(translateYAnimation, currTransform);
+            Storyboard.SetTarget(rotationAnimation, currTransform);
+            Storyboard.SetTargetProperty(scaleXAnimation, new PropertyPath("(CompositeTransform.ScaleX)"));
+            Storyboard.SetTargetProperty(scaleYAnimation, new PropertyPath("(CompositeTransform.ScaleY)"));
+            Storyboard.SetTargetProperty(translateXAnimation, new PropertyPath("(CompositeTransform.TranslateX)"));
+            Storyboard.SetTargetProperty(translateYAnimation, new PropertyPath("(CompositeTransform.TranslateY)"));
+            Storyboard.SetTargetProperty(rotationAnimation, new PropertyPath("(CompositeTransform.Rotation)"));
             // Once done, the storyboard is stopped and its end values become the local ones, so
             // that it no longer holds them over later local values such as undo's.
             sb.Completed += delegate(object sender, EventArgs e)

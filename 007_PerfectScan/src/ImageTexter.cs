@@ -100,10 +100,10 @@ namespace PerfectScan
             image.Source = currBitmap;
             // Canvas size and clip are set to the bitmap's pixel size, so labels dragged partly
             // past an edge are cut off in both the view and the output.
-            imageClipCanvas.Width = (currBitmap as BitmapSource).PixelWidth;
-            imageClipCanvas.Height = (currBitmap as BitmapSource).PixelHeight;
+            imageClipCanvas.Width = currBitmap.PixelWidth;
+            imageClipCanvas.Height = currBitmap.PixelHeight;
             RectangleGeometry clipRegion = new RectangleGeometry();
-            clipRegion.Rect = new Rect(0, 0, (currBitmap as BitmapSource).PixelWidth, (currBitmap as BitmapSource).PixelHeight);
+            clipRegion.Rect = new Rect(0, 0, currBitmap.PixelWidth, currBitmap.PixelHeight);
             imageClipCanvas.Clip = clipRegion;
         }
 
@@ -166,8 +166,8 @@ namespace PerfectScan
             currTextBox.RenderTransform = currTransform;
             // New labels start at the bitmap centre in pixel units, for example (400, 300) for an
             // 800 x 600 image.
-            currTransform.TranslateX = (currBitmap as BitmapSource).PixelWidth / 2;
-            currTransform.TranslateY = (currBitmap as BitmapSource).PixelHeight / 2;
+            currTransform.TranslateX = currBitmap.PixelWidth / 2;
+            currTransform.TranslateY = currBitmap.PixelHeight / 2;
             // Taking focus opens the keyboard; if the user leaves without typing,
             // OnTextBoxLostFocus removes the empty label.
             newTextBox.Focus();
@@ -290,16 +290,16 @@ namespace PerfectScan
         // update image transform to fit image inside container
         private void SetTransform()
         {
-            int width = (currBitmap as BitmapSource).PixelWidth;
-            int height = (currBitmap as BitmapSource).PixelHeight;
-            double scale1 = 1.0 * clipWidth / width;
-            double scale2 = 1.0 * clipHeight / height;
-            double scale = scale1;
+            int width = currBitmap.PixelWidth;
+            int height = currBitmap.PixelHeight;
+            double widthScale = 1.0 * clipWidth / width;
+            double heightScale = 1.0 * clipHeight / height;
+            double scale = widthScale;
             double translateX = 0;
             double translateY = (clipHeight - scale * height) / 2;
-            if (scale2 < scale1)
+            if (heightScale < widthScale)
             {
-                scale = scale2;
+                scale = heightScale;
                 translateX = (clipWidth - scale * width) / 2;
                 translateY = 0;
             }
@@ -331,20 +331,20 @@ namespace PerfectScan
                 draggingInProgress = true;
                 // Frame coordinates are converted to bitmap pixel coordinates by undoing the
                 // fitting transform, so drag deltas match the label's own translate units.
-                double xx = (mousePointX - imageTransform.TranslateX) / imageTransform.ScaleX;
-                double yy = (mousePointY - imageTransform.TranslateY) / imageTransform.ScaleY;
-                mouseDown.X = xx;
-                mouseDown.Y = yy;
+                double docPointX = (mousePointX - imageTransform.TranslateX) / imageTransform.ScaleX;
+                double docPointY = (mousePointY - imageTransform.TranslateY) / imageTransform.ScaleY;
+                mouseDown.X = docPointX;
+                mouseDown.Y = docPointY;
                 startTransform.TranslateX = currTransform.TranslateX;
                 startTransform.TranslateY = currTransform.TranslateY;
             }
         }
         private void UpdateDrag(double mousePointX, double mousePointY)
         {
-            double xx = (mousePointX - imageTransform.TranslateX) / imageTransform.ScaleX;
-            double yy = (mousePointY - imageTransform.TranslateY) / imageTransform.ScaleY;
-            double deltax = xx - mouseDown.X;
-            double deltay = yy - mouseDown.Y;
+            double docPointX = (mousePointX - imageTransform.TranslateX) / imageTransform.ScaleX;
+            double docPointY = (mousePointY - imageTransform.TranslateY) / imageTransform.ScaleY;
+            double deltax = docPointX - mouseDown.X;
+            double deltay = docPointY - mouseDown.Y;
             double newTranslateX = startTransform.TranslateX + deltax;
             double newTranslateY = startTransform.TranslateY + deltay;
             // limit drag to inside image space
@@ -352,17 +352,17 @@ namespace PerfectScan
             {
                 newTranslateX = 0;
             }
-            if (newTranslateX + currTextBox.ActualWidth > (currBitmap as BitmapSource).PixelWidth - 1)
+            if (newTranslateX + currTextBox.ActualWidth > currBitmap.PixelWidth - 1)
             {
-                newTranslateX = (currBitmap as BitmapSource).PixelWidth - 1 - currTextBox.ActualWidth;
+                newTranslateX = currBitmap.PixelWidth - 1 - currTextBox.ActualWidth;
             }
             if (newTranslateY < 0)
             {
                 newTranslateY = 0;
             }
-            if (newTranslateY + currTextBox.ActualHeight > (currBitmap as BitmapSource).PixelHeight - 1)
+            if (newTranslateY + currTextBox.ActualHeight > currBitmap.PixelHeight - 1)
             {
-                newTranslateY = (currBitmap as BitmapSource).PixelHeight - 1 - currTextBox.ActualHeight;
+                newTranslateY = currBitmap.PixelHeight - 1 - currTextBox.ActualHeight;
             }
             // set transform to new values
             currTransform.TranslateX = newTranslateX;
@@ -376,7 +376,7 @@ namespace PerfectScan
         // create output image with the text boxes rendered into it
         private WriteableBitmap CreateOutputImage()
         {
-            WriteableBitmap output = new WriteableBitmap((currBitmap as BitmapSource).PixelWidth, (currBitmap as BitmapSource).PixelHeight);
+            WriteableBitmap output = new WriteableBitmap(currBitmap.PixelWidth, currBitmap.PixelHeight);
             // detach image canvas from clipping region
             clipCanvas.Children.Remove(imageClipCanvas);
             imageClipCanvas.RenderTransform = new TranslateTransform();  // undo fitting transform
