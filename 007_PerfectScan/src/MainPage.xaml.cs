@@ -130,7 +130,7 @@ namespace PerfectScan
         private void OnHelpClicked(object sender, EventArgs e)
         {
             this.NavigationService.Navigate(new Uri(
-                    "/HelpPage.xaml?helpPageIndex=" + 0, UriKind.RelativeOrAbsolute));
+                    "/HelpPage.xaml?helpPageIndex=" + (int)HelpPage.SectionEnum.QuickStart, UriKind.RelativeOrAbsolute));
         }
 
         private void OnRateThisApp(object sender, EventArgs e)

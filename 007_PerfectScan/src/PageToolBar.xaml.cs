@@ -220,22 +220,21 @@ namespace PerfectScan
 
         private void Animate(TranslateTransform newTransfom)
         {
-            // Animates currTransform.Y to the target over 0.3 s. Only Y is used, despite the name
-            // animX.
+            // Animates currTransform.Y to the target over 0.3 s.
             Duration duration = new Duration(TimeSpan.FromSeconds(0.3));
 
-            var animX = new DoubleAnimation();
+            var animY = new DoubleAnimation();
 
-            animX.Duration = duration;
-            animX.To = newTransfom.Y;
+            animY.Duration = duration;
+            animY.To = newTransfom.Y;
 
             var stb = new Storyboard();
 
             stb.Duration = duration;
-            stb.Children.Add(animX);
+            stb.Children.Add(animY);
 
-            Storyboard.SetTarget(animX, currTransform);
-            Storyboard.SetTargetProperty(animX, new PropertyPath("(TranslateTransform.Y)"));
+            Storyboard.SetTarget(animY, currTransform);
+            Storyboard.SetTargetProperty(animY, new PropertyPath("(TranslateTransform.Y)"));
             // Once done, the storyboard is stopped and its end value becomes the local one, so
             // that it no longer holds it over the value Hide sets.
             stb.Completed += delegate(object sender, EventArgs e)
