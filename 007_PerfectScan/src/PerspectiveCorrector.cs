@@ -731,7 +731,7 @@ namespace PerfectScan
             return res;
         }
         /// <summary>
-        /// Mirror of CheckUpRight's rule for top-right: clamped to the right and top edges, and
+        /// Mirror of CheckUpLeft's rule for top-right: clamped to the right and top edges, and
         /// kept above the diagonal through corners 0 and 2.
         /// </summary>
         private bool CheckUpRight(ref System.Windows.Point newPoint, System.Windows.Point[] correctionPoints)
@@ -883,8 +883,8 @@ namespace PerfectScan
             double deltaX = imageX - _mouseDown.X;
             double deltaY = imageY - _mouseDown.Y;
             System.Windows.Point newCorrPoint = new System.Windows.Point();
-            newCorrPoint.X = (double)(_originalPoint.X + deltaX);
-            newCorrPoint.Y = (double)(_originalPoint.Y + deltaY);
+            newCorrPoint.X = _originalPoint.X + deltaX;
+            newCorrPoint.Y = _originalPoint.Y + deltaY;
             // The checker sees the other three current corners. If it rejects the move, the corner
             // stays where it was, but an accepted point may be a clamped one.
             if (_checkers[_corrPointIndex](ref newCorrPoint, _corrPoints))

@@ -59,23 +59,19 @@ namespace PerfectScan
             Object val;
             if (storage.TryGetValue(_recipientKey, out val) && val is string)
             {
-                string email = val as string;
-                recepientInputBox.Text = email;
+                recepientInputBox.Text = val as string;
             }
             if (storage.TryGetValue(_subjectKey, out val) && val is string)
             {
-                string subj = val as string;
-                subjectInputBox.Text = subj;
+                subjectInputBox.Text = val as string;
             }
             if (storage.TryGetValue(_senderKey, out val) && val is string)
             {
-                string sender = val as string;
-                fromInputBox.Text = sender;
+                fromInputBox.Text = val as string;
             }
             if (storage.TryGetValue(_messageKey, out val) && val is string)
             {
-                string mes = val as string;
-                messageInputBox.Text = mes;
+                messageInputBox.Text = val as string;
             }
         }
 
