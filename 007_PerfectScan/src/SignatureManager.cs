@@ -99,7 +99,7 @@ namespace PerfectScan
                     System.IO.FileShare.ReadWrite, store);
                 // The temp copy is a full-quality JPEG, so the state constructor can reload it
                 // with SetSource.
-                Extensions.SaveJpeg(bitmap, fileStream, bitmap.PixelWidth, bitmap.PixelHeight, /*orientation*/0, /*quality*/100);
+                bitmap.SaveJpeg(fileStream, bitmap.PixelWidth, bitmap.PixelHeight, /*orientation*/0, /*quality*/100);
                 fileStream.Close();
             }
         }

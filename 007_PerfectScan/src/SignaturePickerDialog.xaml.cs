@@ -111,14 +111,14 @@ namespace PerfectScan
         void OnDeleteSignatureButtonClicked(object sender, RoutedEventArgs e)
         {
             // fish out which one was deleted
-            Button cl = e.OriginalSource as Button;
+            Button deleteButton = e.OriginalSource as Button;
             SignatureItemControl sc = null;
             foreach (UIElement child in ImageList.Children)
             {
                 sc = child as SignatureItemControl;
                 // Only the rows' delete buttons are hooked to this handler, so a match is expected
                 // among the children.
-                if (sc.DeleteButton == cl)
+                if (sc.DeleteButton == deleteButton)
                     break;
             }
 

@@ -50,8 +50,7 @@ namespace PerfectScan
             _uploadParameters = new DropBoxUploadParameters();
             // _statusUpdate is called without a null check, so a subscriber must be attached
             // before any request.
-            StatusUpdate statusUpdate = _statusUpdate;
-            statusUpdate("Logging in");
+            _statusUpdate("Logging in");
             _sdClient = new SkyDrive.SkyDriveClient();
             _sdClient.Authenticate(OnSkyDriveAuthCompleted);
         }
@@ -92,8 +91,7 @@ namespace PerfectScan
             // The id is kept so that a retry can repeat the same request without looking the path
             // up again.
             _uploadParameters.DirContentsPathId = folder._id;
-            StatusUpdate statusUpdate = _statusUpdate;
-            statusUpdate("Retreiving directory contents");
+            _statusUpdate("Retreiving directory contents");
             _sdClient.GetDirContents(_uploadParameters.DirContentsPathId, OnSkyDriveDirContentsCompleted);
         }
 
@@ -111,8 +109,7 @@ namespace PerfectScan
             // parentDirPath must already be a key in _folderDict. A folder created here is added
             // to the dictionary only when its parent is listed again.
             _uploadParameters.CreateDirParentPathId = parentFolder._id;
-            StatusUpdate statusUpdate = _statusUpdate;
-            statusUpdate("Creating directory");
+            _statusUpdate("Creating directory");
             _sdClient.CreateDirectory(_uploadParameters.CreateDirParentPathId,
                 dirName, OnSkyDriveCreateDirectoryCompleted);
         }
@@ -262,8 +259,7 @@ namespace PerfectScan
             _uploadParameters.PdfStream = Utils.PrintPdfFromJpegs(_uploadParameters.DocManager.GetDocName(),
                 _uploadParameters.DocManager.GetPageImages(), _uploadParameters.ExportOptions);
 
-            StatusUpdate statusUpdate = _statusUpdate;
-            statusUpdate("Uploading document");
+            _statusUpdate("Uploading document");
             TryUploadPdf();
         }
 
@@ -287,8 +283,7 @@ namespace PerfectScan
             // first stream
             PrepareJpegStream();
 
-            StatusUpdate statusUpdate = _statusUpdate;
-            statusUpdate("Uploading page " + (_uploadParameters.CurrentJpegIndex + 1) + " of " + _uploadParameters.DocManager.GetPageCount());
+            _statusUpdate("Uploading page " + (_uploadParameters.CurrentJpegIndex + 1) + " of " + _uploadParameters.DocManager.GetPageCount());
             TryUploadJpeg();
         }
 
