@@ -224,10 +224,10 @@ namespace PerfectScan
                 string docNameToOpen = null;
                 // The query key is removed after use so a return to this page does not reopen the
                 // document.
-                if (NavigationContext.QueryString.TryGetValue("docNameToOpen", out docNameToOpen) == true)
+                if (NavigationContext.QueryString.TryGetValue(App._documentNameStateKey, out docNameToOpen) == true)
                 {
                     DocumentManager = new DocumentManager(docNameToOpen);
-                    NavigationContext.QueryString.Remove("docNameToOpen");
+                    NavigationContext.QueryString.Remove(App._documentNameStateKey);
                 }
             }
 
